@@ -1,4 +1,3 @@
-using PrivaVex.Core.Localization;
 using PrivaVex.Thermal.ViewModels;
 using System.Windows;
 using System.Windows.Controls;

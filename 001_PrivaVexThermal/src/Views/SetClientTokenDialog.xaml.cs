@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using PrivaVex.Core.Configuration;
-using PrivaVex.Core.Localization;
 using PrivaVex.Thermal.Services;
 
 namespace PrivaVex.Thermal.Views;

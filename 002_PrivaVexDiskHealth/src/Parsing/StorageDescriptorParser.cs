@@ -29,7 +29,7 @@ public static class StorageDescriptorParser
         // null and the bus is Unknown.
         if (buffer.Length < DescriptorSize)
         {
-            return new StorageDeviceIdentity(null, null, null, STORAGE_BUS_TYPE.Unknown);
+            return new StorageDeviceIdentity(null, null, null, STORAGE_BUS_TYPE.BusTypeUnknown);
         }
         // Each string field holds a byte offset from the start of the buffer, not from the end of
         // the fixed part.
@@ -40,7 +40,7 @@ public static class StorageDescriptorParser
         uint busValue = BinaryPrimitives.ReadUInt32LittleEndian(buffer.Slice(BusTypeField, 4));
         // Bus values outside the enum become Unknown instead of being cast through.
         var busType = Enum.IsDefined(typeof(STORAGE_BUS_TYPE), (int)busValue)
-            ? (STORAGE_BUS_TYPE)busValue : STORAGE_BUS_TYPE.Unknown;
+            ? (STORAGE_BUS_TYPE)busValue : STORAGE_BUS_TYPE.BusTypeUnknown;
         return new StorageDeviceIdentity(Combine(vendor, product), serial, revision, busType);
     }
 

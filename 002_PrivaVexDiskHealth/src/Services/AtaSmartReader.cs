@@ -81,7 +81,7 @@ public sealed class AtaSmartReader
     /// decoder.</param>
     public AtaSmartResult Read(string devicePath, STORAGE_BUS_TYPE busType, string? model = null, string? serial = null, string? firmware = null)
     {
-        using SafeFileHandle? handle = NativeMethods.OpenDevice(devicePath, NativeMethods.GenericRead | NativeMethods.GenericWrite, 3u);
+        using SafeFileHandle? handle = NativeMethods.OpenDevice(devicePath, NativeMethods.GENERIC_READ | NativeMethods.GENERIC_WRITE, 3u);
         // Opening failed, so no transport is attempted.
         if (handle is null)
         {
@@ -125,7 +125,7 @@ public sealed class AtaSmartReader
     /// </summary>
     public byte[]? ReadLogExt(string devicePath, uint logAddress, byte sectorCount = 1)
     {
-        using SafeFileHandle? handle = NativeMethods.OpenDevice(devicePath, NativeMethods.GenericRead | NativeMethods.GenericWrite, 3u);
+        using SafeFileHandle? handle = NativeMethods.OpenDevice(devicePath, NativeMethods.GENERIC_READ | NativeMethods.GENERIC_WRITE, 3u);
         if (handle is null)
         {
             return null;

@@ -132,7 +132,7 @@ public sealed class SmartService
         AtaSmartResult? ata = null;
         NvmeSmartResult? nvme = null;
         ScsiSmartResult? scsi = null;
-        if (identity.BusType == Core.Native.STORAGE_BUS_TYPE.NVMe)
+        if (identity.BusType == Core.Native.STORAGE_BUS_TYPE.BusTypeNvme)
         {
             // Deterministic NVMe protocol: skip the SCSI arm.
             nvme = _nvme.Read(disk.DevicePath);
@@ -310,18 +310,18 @@ public sealed class SmartService
     private static bool IsScsiFamily(Core.Native.STORAGE_BUS_TYPE busType)
     {
         return busType is
-            Core.Native.STORAGE_BUS_TYPE.Scsi or
-            Core.Native.STORAGE_BUS_TYPE.Raid or
-            Core.Native.STORAGE_BUS_TYPE.Sas;
+            Core.Native.STORAGE_BUS_TYPE.BusTypeScsi or
+            Core.Native.STORAGE_BUS_TYPE.BusTypeRAID or
+            Core.Native.STORAGE_BUS_TYPE.BusTypeSas;
     }
 
     private static bool IsProtocolAmbiguous(Core.Native.STORAGE_BUS_TYPE busType)
     {
         return busType is
-            Core.Native.STORAGE_BUS_TYPE.Unknown or
-            Core.Native.STORAGE_BUS_TYPE.Raid or
-            Core.Native.STORAGE_BUS_TYPE.Virtual or
-            Core.Native.STORAGE_BUS_TYPE.FileBackedVirtual;
+            Core.Native.STORAGE_BUS_TYPE.BusTypeUnknown or
+            Core.Native.STORAGE_BUS_TYPE.BusTypeRAID or
+            Core.Native.STORAGE_BUS_TYPE.BusTypeVirtual or
+            Core.Native.STORAGE_BUS_TYPE.BusTypeFileBackedVirtual;
     }
 
     /// <summary>
@@ -337,7 +337,7 @@ public sealed class SmartService
             return classified;
         }
 
-        if (isSolidState == true || busType == Core.Native.STORAGE_BUS_TYPE.NVMe)
+        if (isSolidState == true || busType == Core.Native.STORAGE_BUS_TYPE.BusTypeNvme)
         {
             return DiskMediaType.Ssd;
         }

@@ -111,8 +111,8 @@ public sealed class BootDetectionService : IDisposable
         return NativeMethods.TryGetFirmwareType(out FIRMWARE_TYPE firmwareType)
             ? firmwareType switch
             {
-                FIRMWARE_TYPE.Bios => "BIOS",
-                FIRMWARE_TYPE.Uefi => "UEFI",
+                FIRMWARE_TYPE.FirmwareTypeBios => "BIOS",
+                FIRMWARE_TYPE.FirmwareTypeUefi => "UEFI",
                 _ => "Unknown",
             }
             : "Unknown";

@@ -34,13 +34,13 @@ public sealed class SettingsViewModel : ViewModelBase, IActivatable
         new[] { TemperatureUnit.Celsius, TemperatureUnit.Fahrenheit };
 
     public IReadOnlyList<TemperatureLogMode> LoggingModes { get; } =
-        new[] { TemperatureLogMode.KeepAllRecorded, TemperatureLogMode.StopWhenTempNormalises };
+        new[] { TemperatureLogMode.KeepAllRecorded, TemperatureLogMode.StopWhenTempNormalises, TemperatureLogMode.File };
 
     public IReadOnlyList<TemperatureLogFormat> LoggingFormats { get; } =
-        new[] { TemperatureLogFormat.Standard, TemperatureLogFormat.Ascii };
+        new[] { TemperatureLogFormat.Standard, TemperatureLogFormat.Ascii, TemperatureLogFormat.Long, TemperatureLogFormat.Wide };
 
     public IReadOnlyList<CloneVerifyMode> VerifyModes { get; } =
-        new[] { CloneVerifyMode.None, CloneVerifyMode.SizeCheck, CloneVerifyMode.FullCompare };
+        new[] { CloneVerifyMode.None, CloneVerifyMode.SizeCheck, CloneVerifyMode.Full };
 
     public SettingsViewModel()
     {

@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using PrivaVex.Core.Configuration;
 using PrivaVex.Core.Diagnostics;
-using PrivaVex.Core.Ranking;
 using PrivaVex.Core.Smbios;
 using PrivaVex.DeviceDetails.Analysis;
 using PrivaVex.DeviceDetails.Models;

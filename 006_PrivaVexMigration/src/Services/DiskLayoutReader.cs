@@ -92,7 +92,7 @@ public sealed partial class DiskLayoutReader
 
         string path = DevicePath(diskNumber);
         using SafeFileHandle? handle = NativeMethods.OpenDevice(
-            path, 0x80u /* FILE_READ_ATTRIBUTES */, NativeMethods.FileShareRead | NativeMethods.FileShareWrite);
+            path, 0x80u /* FILE_READ_ATTRIBUTES */, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
         return handle is null
             ? null
             : BuildLayout(handle, path, diskNumber, ReadAllVolumes(), TryGetSystemDiskNumber() == diskNumber);
@@ -118,7 +118,7 @@ public sealed partial class DiskLayoutReader
         ArgumentException.ThrowIfNullOrWhiteSpace(devicePath);
 
         using SafeFileHandle? handle = NativeMethods.OpenDevice(
-            devicePath, 0x80u /* FILE_READ_ATTRIBUTES */, NativeMethods.FileShareRead | NativeMethods.FileShareWrite);
+            devicePath, 0x80u /* FILE_READ_ATTRIBUTES */, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
         if (handle is null) return null;
 
         // -1 stands for an unknown disk number.
@@ -146,7 +146,7 @@ public sealed partial class DiskLayoutReader
             string path = DevicePath(diskNumber);
             using SafeFileHandle? handle = NativeMethods.OpenDevice(
                 path, 0x80u /* FILE_READ_ATTRIBUTES */,
-                NativeMethods.FileShareRead | NativeMethods.FileShareWrite);
+                NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
             // Probing stops at the first index that cannot be opened. A drive after a gap in the
             // numbering is therefore never reached.
             if (handle is null) break;
@@ -266,7 +266,7 @@ public sealed partial class DiskLayoutReader
 
         using SafeFileHandle? handle = NativeMethods.OpenDevice(
             devicePath, 0x80u /* FILE_READ_ATTRIBUTES */,
-            NativeMethods.FileShareRead | NativeMethods.FileShareWrite);
+            NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
         return handle is null ? null : TryGetDiskNumber(handle);
     }
 

@@ -185,7 +185,7 @@ public static class DiskMediaTypeResolver
 
     /// <summary>
     /// Issues <c>IOCTL_STORAGE_QUERY_PROPERTY</c> for
-    /// <see cref="NativeMethods.IoctlStorageQueryProperty"/> against the physical
+    /// <see cref="NativeMethods.IOCTL_STORAGE_QUERY_PROPERTY"/> against the physical
     /// drive and reads the bus type from the device descriptor. Used as a fallback
     /// when WMI gives nothing useful (e.g. the Storage WMI namespace is unavailable).
     /// The device handle is always released; returns
@@ -194,7 +194,7 @@ public static class DiskMediaTypeResolver
     private static DiskMediaKind TryResolveFromBusType(int diskNumber)
     {
         using SafeFileHandle handle = NativeMethods.OpenDevice(
-            DiskLayoutReader.DevicePath(diskNumber), NativeMethods.GenericRead, 3);
+            DiskLayoutReader.DevicePath(diskNumber), NativeMethods.GENERIC_READ, 3);
 
         if (handle == null)
         {
@@ -205,7 +205,7 @@ public static class DiskMediaTypeResolver
 
         if (!NativeMethods.TryDeviceIoControl(
                 handle,
-                NativeMethods.IoctlStorageQueryProperty,
+                NativeMethods.IOCTL_STORAGE_QUERY_PROPERTY,
                 query,
                 DescriptorBufferSize,
                 out byte[] output,

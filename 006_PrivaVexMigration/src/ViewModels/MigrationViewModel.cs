@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using PrivaVex.Core.ApplicationState;
 using PrivaVex.Core.Diagnostics;
 using PrivaVex.Core.Mvvm;
 using PrivaVex.Migration.Models;
