@@ -55,6 +55,9 @@ public sealed class AppConfig
     /// <summary>The OBLAVIO AI gateway and client token.</summary>
     public AiOptions Ai { get; set; } = new();
 
+    /// <summary>The OBLAVIODesk download.</summary>
+    public OblavioDeskOptions OblavioDesk { get; set; } = new();
+
     /// <summary>
     /// Reads <see cref="ConfigPath"/>. A missing file gives the defaults and is not created.
     /// </summary>
@@ -110,6 +113,7 @@ public sealed class AppConfig
         UpgradeAnalysis = loaded.UpgradeAnalysis;
         Health = loaded.Health;
         Ai = loaded.Ai;
+        OblavioDesk = loaded.OblavioDesk;
     }
 
     /// <summary>
