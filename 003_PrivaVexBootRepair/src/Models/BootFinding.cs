@@ -2,6 +2,7 @@ namespace PrivaVex.BootRepair.Models;
 
 /// <summary>
 /// Declared in rising severity; anything relying on the numeric values depends on this order.
+/// Declared order gives Ok=0, Warning=1, Error=2; default(FindingStatus) is Ok.
 /// </summary>
 public enum FindingStatus
 {

@@ -17,7 +17,7 @@ namespace PrivaVex.BootRepair.Services
         /// <summary>Logical sector size.</summary>
         uint GetBytesPerSector(int diskNumber);
 
-        /// <summary>Raw byte read at the given disk offset.</summary>
-        byte[] Read(int diskNumber, long offset, int length);
+        /// <summary>Raw byte read at the given disk offset; null when the read fails.</summary>
+        byte[]? Read(int diskNumber, long offset, int length);
     }
 }
