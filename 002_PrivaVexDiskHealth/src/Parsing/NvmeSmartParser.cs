@@ -50,7 +50,7 @@ public static class NvmeSmartParser
     /// <summary>
     /// Parses the Health Information page.
     /// </summary>
-    /// <param name="log">A 512-byte Health Information log page. Larger or smaller spans are accepted; pages shorter than 512 bytes yield a <strong>HealthAvailable == false</strong> result.</param>
+    /// <param name="log">A 512-byte Health Information log page. Larger or smaller spans are accepted; pages shorter than 512 bytes yield a <strong>IsAvailable == false</strong> result.</param>
     /// <returns>The parsed NVMe SMART data.</returns>
     public static NvmeSmartData Parse(ReadOnlySpan<byte> log)
     {
@@ -59,12 +59,12 @@ public static class NvmeSmartParser
         if (log.Length < LogPageSize)
         {
             return new NvmeSmartData(
-                HealthAvailable: false,
+                IsAvailable: false,
                 CriticalWarning: 0,
-                CompositeTemperatureCelsius: null,
-                AvailableSparePercent: null,
-                AvailableSpareThresholdPercent: null,
-                PercentUsed: null,
+                TemperatureCelsius: null,
+                AvailableSpare: null,
+                AvailableSpareThreshold: null,
+                PercentageUsed: null,
                 PowerOnHours: null,
                 MediaErrors: null,
                 UnsafeShutdowns: null
@@ -81,12 +81,12 @@ public static class NvmeSmartParser
         // The page is at least 512 bytes here, so the sensor parser's own 216-byte check always
         // passes.
         return new NvmeSmartData(
-            HealthAvailable: true,
+            IsAvailable: true,
             CriticalWarning: log[0],
-            CompositeTemperatureCelsius: compositeTemperatureCelsius,
-            AvailableSparePercent: log[AvailableSpareOffset],
-            AvailableSpareThresholdPercent: log[AvailableSpareThresholdOffset],
-            PercentUsed: log[PercentageUsedOffset],
+            TemperatureCelsius: compositeTemperatureCelsius,
+            AvailableSpare: log[AvailableSpareOffset],
+            AvailableSpareThreshold: log[AvailableSpareThresholdOffset],
+            PercentageUsed: log[PercentageUsedOffset],
             PowerOnHours: (long)ReadUInt64(log, PowerOnHoursOffset),
             MediaErrors: ReadUInt64(log, MediaErrorsOffset),
             UnsafeShutdowns: ReadUInt64(log, UnsafeShutdownsOffset)
@@ -136,8 +136,8 @@ public static class NvmeSmartParser
             }
 
             results.Add(new NvmeTemperatureSensor(
-                Sensor: index + 1,
-                TemperatureCelsius: kelvin - 273.15
+                Index: index + 1,
+                Celsius: kelvin - 273.15
             ));
         }
 

@@ -6,11 +6,17 @@ namespace PrivaVex.DiskHealth.Parsing;
 /// <summary>Unit the raw SMART 0x09 Power-On Hours counter counts in (per the drive's model).</summary>
 public enum PowerOnHoursUnit
 {
+    /// <summary>Hours.</summary>
     Hours,
+    /// <summary>Minutes.</summary>
     Minutes,
+    /// <summary>Half-minutes (30-second units).</summary>
     HalfMinutes,
+    /// <summary>Seconds.</summary>
     Seconds,
+    /// <summary>10-minute units.</summary>
     TenMinutes,
+    /// <summary>Millisecond-based encoded value.</summary>
     MilliSecondsOriginEncoded
 }
 

@@ -466,12 +466,13 @@ public sealed class AtaSmartReader
         // the ATA pass-through transport supplies them.
         byte cylinderLow = result.Packet.CurrentTaskFile.CylinderLow;
         byte cylinderHigh = result.Packet.CurrentTaskFile.CylinderHigh;
-        // 0x4F/0xC2 maps to false, the swapped pair maps to true, and any other pair gives null.
-        if (cylinderLow == 0x4F && cylinderHigh == 0xC2)
+        // 0xF4/0x2C (threshold exceeded) maps to false, 0x4F/0xC2 (passed) maps to true, and any
+        // other pair gives null.
+        if (cylinderLow == 0xF4 && cylinderHigh == 0x2C)
         {
             return false;
         }
-        else if (cylinderLow == 0xC2 && cylinderHigh == 0x4F)
+        else if (cylinderLow == 0x4F && cylinderHigh == 0xC2)
         {
             return true;
         }

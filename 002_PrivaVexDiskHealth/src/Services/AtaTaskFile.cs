@@ -53,6 +53,6 @@ public readonly record struct AtaTaskFile(
         => new(CommandIdentify, 0, 0, 0, 0, 0, driveHead);
 
     /// <summary>Task file for a SMART command with a sub-feature value.</summary>
-    public static AtaTaskFile Smart(byte feature, byte sectorCount, byte sectorNumber, byte driveHead = DriveHeadMaster)
+    public static AtaTaskFile Smart(byte feature, byte sectorCount = 1, byte sectorNumber = 1, byte driveHead = DriveHeadMaster)
         => new(CommandSmart, feature, sectorCount, sectorNumber, SmartCylinderLow, SmartCylinderHigh, driveHead);
 }

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Globalization;
+using System.IO;
 using Microsoft.Win32.SafeHandles;
 using PrivaVex.Core.Native;
 using PrivaVex.DiskHealth.Models;

@@ -108,7 +108,7 @@ public static class ScsiAtaPassThrough
         // Vendor families return before the ASM1352R and standard paths. dataIn and useAta16 do
         // not affect their CDB.
         if (family is SatBridgeFamily.Sunplus or SatBridgeFamily.IoData or SatBridgeFamily.Logitec
-            or SatBridgeFamily.Prolific or SatBridgeFamily.Jmicron or SatBridgeFamily.Generic)
+            or SatBridgeFamily.Prolific or SatBridgeFamily.Jmicron or SatBridgeFamily.Cypress)
         {
             return BuildVendorCdb(family, task);
         }
@@ -204,7 +204,7 @@ public static class ScsiAtaPassThrough
     /// <summary>
     /// No device-target loop: the drive/head byte from task is sent as given.
     /// </summary>
-    public static byte[]? Send(SafeFileHandle handle, AtaTaskFile task, bool dataIn)
+    public static byte[]? Send(SafeFileHandle handle, AtaTaskFile task, bool dataIn = true)
     {
         // Try 16-byte first, then fall back to 12-byte.
         return SendOnce(handle, task, dataIn, useAta16: true)
@@ -213,15 +213,14 @@ public static class ScsiAtaPassThrough
 
     // Sends the family's attempt CDBs, trying both device targets (0xA0, 0xB0)
     // in the drive/head byte; the first answer wins.
-    public static byte[]? SendViaBridge(SafeFileHandle handle, AtaTaskFile task, bool dataIn, SatBridgeFamily family)
+    public static byte[]? SendViaBridge(SafeFileHandle handle, AtaTaskFile task, SatBridgeFamily order, bool dataIn = true)
     {
         // Targets form the outer loop, so every CDB form is tried with 0xA0 before any with 0xB0.
         // Unknown makes up to four sends; other families make up to two.
         foreach (byte target in DeviceTargets)
         {
-            AtaTaskFile targeted = task;
-            targeted.DriveHead = target;
-            IReadOnlyList<byte[]> attempts = BuildAttemptCdbs(targeted, dataIn, family);
+            AtaTaskFile targeted = task with { DriveHead = target };
+            IReadOnlyList<byte[]> attempts = BuildAttemptCdbs(targeted, dataIn, order);
             foreach (byte[] cdb in attempts)
             {
                 byte[]? result = SendOnce(handle, targeted, dataIn, cdb);

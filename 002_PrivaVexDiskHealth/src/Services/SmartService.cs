@@ -249,16 +249,16 @@ public sealed class SmartService
             _ => (bool?)null,
         };
 
-        // PredictFailure is passed as true or null, never false, so a missing SCSI prediction is
+        // ScsiFailurePredicted is passed as true or null, never false, so a missing SCSI prediction is
         // not read as evidence that the disk is healthy.
         var health = HealthScorer.Score(new DiskHealthInput(
-            HasSmartAttributes: hasSmartData,
+            SmartAvailable: hasSmartData,
             UnavailableReason: reason,
             IsSolidState: effectiveSsd,
-            Attributes: attributes,
+            AtaAttributes: attributes,
             Nvme: nvmeData,
             PowerOnHours: powerOnHours,
-            PredictFailure: scsiData?.FailurePredicted == true ? true : null,
+            ScsiFailurePredicted: scsiData?.FailurePredicted == true ? true : null,
             PowerOnHoursRuleNote: powerOnHoursRuleNote,
             Rpm: rpm), thresholds);
 
