@@ -1,32 +1,6 @@
 namespace PrivaVex.Thermal.Models;
 
 /// <summary>
-/// Liveness state of one hardware-monitor driver.
-/// </summary>
-public enum SensorProviderState
-{
-    /// <summary>
-    /// Driver loaded and providing readable sensors.
-    /// </summary>
-    Reporting,
-
-    /// <summary>
-    /// Driver loaded but did not provide a reading.
-    /// </summary>
-    Unavailable,
-
-    /// <summary>
-    /// Driver intentionally not initialized.
-    /// </summary>
-    Disabled,
-
-    /// <summary>
-    /// Driver initialization failed.
-    /// </summary>
-    Failed
-}
-
-/// <summary>
 /// Loaded/reporting state of one CPU/GPU hardware monitor provider.
 /// </summary>
 public sealed record SensorProviderStatus

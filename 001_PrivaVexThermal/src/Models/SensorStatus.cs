@@ -7,7 +7,7 @@ public enum SensorStatus
     /// </summary>
     Ok,
     /// <summary> Elevated but not immediately dangerous (e.g. approaching thermal limits). </summary>
-    Warn,
+    Warning,
     Critical,
     Unknown
 }

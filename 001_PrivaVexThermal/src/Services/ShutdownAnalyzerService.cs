@@ -17,7 +17,7 @@ namespace PrivaVex.Thermal.Services
         /// Timestamp holds TimeCreated as returned, not converted to UTC. All window comparisons
         /// use this same value.
         /// </summary>
-        private sealed class RawEventItem
+        internal sealed class RawEventItem
         {
             public int Id { get; init; }
             public DateTime Timestamp { get; init; }
@@ -53,6 +53,23 @@ namespace PrivaVex.Thermal.Services
             { 0x000019C, "WIN32K_CRITICAL_FAILURE" }
         };
 
+        private readonly Func<DateTime, CancellationToken, List<RawEventItem>> _readEvents;
+
+        /// <summary>Analyzes this machine's System event log.</summary>
+        public ShutdownAnalyzerService()
+            : this(ReadSystemEvents)
+        {
+        }
+
+        /// <summary>
+        /// Analyzes the events <paramref name="readEvents"/> returns for a UTC cutoff, newest first,
+        /// as the System event log read returns them.
+        /// </summary>
+        internal ShutdownAnalyzerService(Func<DateTime, CancellationToken, List<RawEventItem>> readEvents)
+        {
+            _readEvents = readEvents ?? throw new ArgumentNullException(nameof(readEvents));
+        }
+
         public Task<ShutdownInvestigationReport> AnalyzeAsync(int daysBack = 30, CancellationToken ct = default)
         {
             // A token already cancelled before the task starts cancels it without running the
@@ -64,7 +81,7 @@ namespace PrivaVex.Thermal.Services
         {
             // A daysBack below 1 still scans one day, but the report records daysBack as passed.
             var cutoffUtc = DateTime.UtcNow.AddDays(-Math.Max(1, daysBack));
-            var rawEvents = ReadSystemEvents(cutoffUtc, ct);
+            var rawEvents = _readEvents(cutoffUtc, ct);
 
             var anchors = new List<RawEventItem>();
             var symptoms = new List<RawEventItem>();

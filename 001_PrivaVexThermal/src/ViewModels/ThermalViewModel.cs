@@ -975,7 +975,7 @@ public sealed class ThermalViewModel : ViewModelBase, IActivatable, IDisposable
     {
         foreach (var status in _lastProviderStatuses)
         {
-            if (status.State == SensorProviderState.Available)
+            if (status.State == SensorProviderState.Reporting)
             {
                 continue;
             }
@@ -1039,8 +1039,8 @@ public sealed class ThermalViewModel : ViewModelBase, IActivatable, IDisposable
     }
 
     /// <summary>
-    /// Reads the saved config on every activation, so a unit saved while the page was inactive
-    /// takes effect. If loading fails, the current unit is kept.
+    /// Reads the saved config on every activation, so a unit and a log sink saved while the page
+    /// was inactive take effect. If loading fails, the current unit and sink are kept.
     /// </summary>
     private void RefreshDisplayUnit()
     {
@@ -1054,6 +1054,10 @@ public sealed class ThermalViewModel : ViewModelBase, IActivatable, IDisposable
             return;
         }
 
+        // The log sink and layout are taken too, so the file log can be switched on from Settings.
+        _config.Temperature.Logging = latest.Temperature.Logging;
+        OnPropertyChanged(nameof(LoggingModeText));
+
         var unit = latest.Temperature.DefaultUnit;
         if (unit == _displayUnit)
         {
@@ -1061,8 +1065,8 @@ public sealed class ThermalViewModel : ViewModelBase, IActivatable, IDisposable
         }
 
         _displayUnit = unit;
-        // Only the unit is taken from the reloaded config. All other settings in _config stay as
-        // they were.
+        // Only the unit and the log options are taken from the reloaded config. All other settings
+        // in _config stay as they were.
         _config.Temperature.DefaultUnit = unit;
         _thresholdText = BuildThresholdText(unit);
         OnPropertyChanged(nameof(ThresholdText));
