@@ -171,6 +171,11 @@ internal static class DxgiVideoMemoryReader
     private static DxgiAdapterInfo? ReadAdapter(DxgiInterop.IDXGIAdapter3 adapter)
     {
         adapter.GetDesc1(out DxgiInterop.DXGI_ADAPTER_DESC1 desc);
+        // The software adapter (Microsoft Basic Render Driver) is not a physical GPU.
+        if ((desc.Flags & DxgiInterop.DXGI_ADAPTER_FLAG_SOFTWARE) != 0)
+        {
+            return null;
+        }
 
         long? budget = null;
         long? localUsage = null;

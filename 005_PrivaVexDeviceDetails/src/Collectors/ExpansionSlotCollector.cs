@@ -56,7 +56,7 @@ namespace PrivaVex.DeviceDetails.Collectors
                 foreach (var slot in slots)
                 {
                     var category = SlotDesignationClassifier.Classify(slot.SlotDesignation);
-                    if (category == ExpansionSlotCategory.Unknown)
+                    if (category == ExpansionSlotCategory.Other)
                     {
                         // Unclassified designations are dropped, not counted. A board whose slots
                         // all fail to classify gets the second Unavailable result below.

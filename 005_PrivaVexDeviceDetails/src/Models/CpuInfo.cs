@@ -54,6 +54,12 @@ public sealed class CpuInfo
     /// </summary>
     public DateTime CollectedAt { get; init; }
 
+    /// <summary>True when at least one processor value was reported.</summary>
+    public bool HasAnyValue =>
+        Name is not null || Cores is not null || Threads is not null || BaseClockMhz is not null
+        || CurrentClockMhz is not null || UtilizationPercent is not null || SocketDesignation is not null
+        || MaxSupportedRamBytes is not null;
+
     /// <summary>Display text for <see cref="Name"/>, with the unavailable fallback.</summary>
     public string NameText => DisplayText.Or(Name);
 

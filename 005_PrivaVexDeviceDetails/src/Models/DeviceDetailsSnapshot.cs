@@ -33,7 +33,7 @@ public sealed class DeviceDetailsSnapshot
 
     /// <summary>Whether any candidate carries an applicable opportunity band and is not muted.</summary>
     public bool HasOpportunities =>
-        Candidates.Any(c => !c.IsMuted && c.Band != OpportunityBand.NotApplicable);
+        Candidates.Any(c => !c.IsMuted && c.Band != UpgradeBand.NotApplicable);
 
     /// <summary>
     /// The section defaults are empty objects and lists, so IsEmpty, Ssds and Hdds can be read on a

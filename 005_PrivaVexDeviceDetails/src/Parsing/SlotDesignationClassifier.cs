@@ -23,7 +23,7 @@ public static partial class SlotDesignationClassifier
 
     /// <summary>Matches the M.2 / NGFF form factor abbreviation. Checked before SATA
     /// because some OEMs advertise M.2 slots that also appear as "M.2 (SATA)".</summary>
-    [GeneratedRegex(@"M\.?2|NGFF", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"(?<![A-Z])M\.?2|NGFF", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex M2Pattern();
 
     /// <summary>Matches the SATA abbreviation.</summary>
