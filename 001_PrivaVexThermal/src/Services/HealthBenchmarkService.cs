@@ -54,6 +54,18 @@ namespace PrivaVex.Thermal.Services
             var thermals = await thermalTask.ConfigureAwait(false);
             var stabilityReport = await stabilityTask.ConfigureAwait(false);
 
+            return BuildReport(battery, rawDisks, thermals, stabilityReport);
+        }
+
+        /// <summary>
+        /// Scores the four audited areas, grades the score and writes both reports.
+        /// </summary>
+        internal static HealthBenchmarkReport BuildReport(
+            BatteryBenchmarkResult battery,
+            IReadOnlyList<DiskInfo> rawDisks,
+            ThermalBenchmarkResult thermals,
+            ShutdownInvestigationReport stabilityReport)
+        {
             // Map disks
             var disks = new List<DiskBenchmarkResult>();
             foreach (var d in rawDisks)
@@ -105,12 +117,12 @@ namespace PrivaVex.Thermal.Services
             foreach (var disk in disks)
             {
                 // HealthStatus holds the enum name from Health.ToString(). Renaming the Critical
-                // or Warning members would silently stop these deductions.
+                // or Caution members would silently stop these deductions.
                 if (string.Equals(disk.HealthStatus, "Critical", StringComparison.OrdinalIgnoreCase))
                 {
                     score -= 35.0;
                 }
-                else if (string.Equals(disk.HealthStatus, "Warning", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(disk.HealthStatus, "Caution", StringComparison.OrdinalIgnoreCase))
                 {
                     score -= 20.0;
                 }
