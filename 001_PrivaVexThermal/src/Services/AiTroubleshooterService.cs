@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -145,8 +146,10 @@ public sealed class AiTroubleshooterService : IAiTroubleshooterService
     /// </summary>
     internal static AiTroubleshootResponse ParseCompletion(string body)
     {
-        var content = JsonNode.Parse(body)?["choices"]?[0]?["message"]?["content"]?.GetValue<string>()
-            ?? throw new InvalidDataException("The AI reply holds no message.");
+        var content = JsonNode.Parse(body)?["choices"] is JsonArray { Count: > 0 } choices &&
+                      choices[0]?["message"]?["content"] is JsonValue text
+            ? text.GetValue<string>()
+            : throw new InvalidDataException("The AI reply holds no message.");
         var response = new AiTroubleshootResponse { RawJson = body, Analysis = content.Trim() };
 
         int start = content.IndexOf('{');
