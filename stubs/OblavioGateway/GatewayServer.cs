@@ -1,7 +1,8 @@
 // Stand-in for the product maker's OBLAVIO AI / ticket gateway and its AI chat endpoint, which
 // can't be had here. It answers on 127.0.0.1 the calls the program makes: the credentials, an
 // OpenAI-compatible chat completion (a plain stand-in reply built from the request, no AI model),
-// and the ticket list and diagnostic syncs (tickets kept in memory, syncs recorded).
+// and the ticket list and diagnostic syncs (tickets kept in memory, syncs recorded). It also
+// stands in for the OBLAVIODesk download server, serving the files of a local folder.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -37,10 +38,14 @@ public sealed class GatewayServer : IDisposable
     private readonly string _sessionToken = "standin-" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8));
     private Task? _loop;
 
-    /// <summary>Prepares the routes and tickets; <see cref="Start"/> opens the port.</summary>
-    public GatewayServer(int port = DefaultPort)
+    /// <summary>
+    /// Prepares the routes and tickets; <see cref="Start"/> opens the port. Files in
+    /// <paramref name="downloadsDirectory"/> are served under <c>/downloads/</c>.
+    /// </summary>
+    public GatewayServer(int port = DefaultPort, string downloadsDirectory = "downloads")
     {
         Port = port;
+        DownloadsDirectory = Path.GetFullPath(downloadsDirectory);
         BaseUrl = $"http://127.0.0.1:{port}";
         _listener.Prefixes.Add(BaseUrl + "/");
 
@@ -58,7 +63,11 @@ public sealed class GatewayServer : IDisposable
         Map("POST", "/api/ai/chat/completions", HandleChatAsync);
         Map("GET", "/api/ai/tickets/active", HandleActiveTicketsAsync);
         Map("POST", "/api/ai/tickets/{number}/diagnostic", HandleSyncAsync);
+        Map("GET", "/downloads/{file}", HandleDownloadAsync);
     }
+
+    /// <summary>The folder whose files <c>/downloads/{file}</c> serves.</summary>
+    public string DownloadsDirectory { get; }
 
     /// <summary>The port listened on.</summary>
     public int Port { get; }
@@ -298,5 +307,22 @@ public sealed class GatewayServer : IDisposable
         }
 
         await WriteJsonAsync(context, 200, new { success = true, message = $"Diagnostic synced to ticket #{ticket.TicketNumber}." });
+    }
+
+    /// <summary>Streams a file of <see cref="DownloadsDirectory"/> with its length, or 404.</summary>
+    private async Task HandleDownloadAsync(HttpListenerContext context, Match match)
+    {
+        var path = Path.Combine(DownloadsDirectory, Path.GetFileName(Uri.UnescapeDataString(match.Groups["file"].Value)));
+        if (!File.Exists(path))
+        {
+            await WriteJsonAsync(context, 404, new { error = $"No file {Path.GetFileName(path)} in {DownloadsDirectory}." });
+            return;
+        }
+
+        await using var file = File.OpenRead(path);
+        context.Response.ContentType = "application/octet-stream";
+        context.Response.ContentLength64 = file.Length;
+        await file.CopyToAsync(context.Response.OutputStream);
+        context.Response.Close();
     }
 }
