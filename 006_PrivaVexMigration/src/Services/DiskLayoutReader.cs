@@ -542,6 +542,9 @@ public sealed partial class DiskLayoutReader
                 // indicator at @33.
                 typeByte = buffer[offset + GptUnionOffset];
                 bootable = buffer[offset + GptUnionOffset + 1] != 0;
+                // An MBR layout always reports a multiple of four entries; unused slots carry
+                // PARTITION_ENTRY_UNUSED (0) and are no partition.
+                if (typeByte == 0) continue;
             }
 
             raw.Add(new RawEntry(style, partitionOffset, length, partitionNumber,

@@ -98,7 +98,8 @@ public static class VolumeBitmapReader
             // A short buffer would leave the trailing clusters unknown, so it is rejected rather
             // than treating them as free.
             if ((long)availableBitmapBytes * 8 < totalClusters) return null;
-            var ranges = ParseAllocatedRanges(bitmap, availableBitmapBytes, totalClusters);
+            // The cluster bits start after the 16-byte header (starting LCN and bitmap size).
+            var ranges = ParseAllocatedRanges(bitmap[BitmapHeaderBytes..], availableBitmapBytes, totalClusters);
             if (ranges is null) return null;
             return new VolumeBitmapSnapshot
             {
