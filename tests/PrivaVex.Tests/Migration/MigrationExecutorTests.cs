@@ -51,6 +51,19 @@ public sealed class MigrationExecutorTests
         Assert.Contains(result.Steps, s => !s.Success);
     }
 
+    [Fact]
+    public async Task RunDiskpartAsync_HandsTheScriptToDiskpartAndRemovesIt()
+    {
+        var runner = new ScriptReadingRunner();
+
+        ProcessResult result = await ScriptExecution.RunDiskpartAsync(runner, ScriptExecution.BuildLetterScript(2, 4, 't', assign: true));
+
+        Assert.Equal(3, result.ExitCode);
+        Assert.Equal("diskpart", runner.FileName);
+        Assert.Equal("select disk 2\r\nselect partition 4\r\nassign letter=T\r\nexit\r\n", runner.Script);
+        Assert.False(File.Exists(runner.ScriptPath));
+    }
+
     private static MigrationExecutor Executor(Services s) => new(s, s, s, s, s, s);
 
     private static MigrationExecutionOptions Options(string erase = "ERASE")
@@ -68,6 +81,24 @@ public sealed class MigrationExecutorTests
             Source = source, Target = target, Plan = LayoutPlanner.Plan(source, target), EraseConfirmation = erase,
             CopyMode = MigrationCopyMode.UsedSpaceOnly, Clone = new CloneOptions { VerifyMode = CloneVerifyMode.Full },
         };
+    }
+
+    /// <summary>Stands in for diskpart: reads the script file named by <c>/s "path"</c>.</summary>
+    private sealed class ScriptReadingRunner() : ProcessRunner("test-diskpart")
+    {
+        public string? FileName { get; private set; }
+
+        public string? ScriptPath { get; private set; }
+
+        public string? Script { get; private set; }
+
+        public override Task<ProcessResult> RunAsync(string fileName, string arguments, TimeSpan timeout, CancellationToken ct = default)
+        {
+            FileName = fileName;
+            ScriptPath = arguments.Split('"')[1];
+            Script = File.ReadAllText(ScriptPath);
+            return Task.FromResult(new ProcessResult { ExitCode = 3 });
+        }
     }
 
     /// <summary>Every service the executor takes, recording each call; <c>failing</c> names the step that fails.</summary>

@@ -1,8 +1,7 @@
 using System.Globalization;
 using System.Text;
-using PrivaVex.Core.Diagnostics;
 
-namespace PrivaVex.Migration.Services;
+namespace PrivaVex.Core.Diagnostics;
 
 /// <summary>
 /// Runs DiskPart scripts through a <see cref="ProcessRunner"/> and builds the small
@@ -10,6 +9,9 @@ namespace PrivaVex.Migration.Services;
 /// </summary>
 public static class ScriptExecution
 {
+    /// <summary>DiskPart reads its <c>/s</c> script line by line; every line ends with CRLF.</summary>
+    private const string LineEnding = "\r\n";
+
     /// <summary>Longest time one DiskPart script may run.</summary>
     private static readonly TimeSpan DiskpartTimeout = TimeSpan.FromMinutes(10);
 
@@ -57,6 +59,6 @@ public static class ScriptExecution
             (assign ? "assign letter=" : "remove letter=") + upper,
             "exit",
         ];
-        return string.Concat(lines.Select(line => line + DiskpartScriptBuilder.LineEnding));
+        return string.Concat(lines.Select(line => line + LineEnding));
     }
 }
