@@ -1,8 +1,7 @@
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using OblavioGateway;
 using PrivaVex.Core.Services;
+using PrivaVex.Tests.Thermal;
 using Xunit;
 
 namespace PrivaVex.Tests.App;
@@ -20,11 +19,7 @@ public sealed class OblavioDeskServiceTests : IDisposable
         Directory.CreateDirectory(Path.Combine(_root, "downloads"));
         File.WriteAllBytes(Path.Combine(_root, "downloads", "OBLAVIODesk.exe"), _payload);
 
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _server = new GatewayServer(port, Path.Combine(_root, "downloads"));
+        _server = new GatewayServer(GatewayFixture.FreePort(), Path.Combine(_root, "downloads"));
         _server.Start();
     }
 

@@ -9,13 +9,18 @@ public sealed class GatewayFixture : IDisposable
 {
     public GatewayFixture()
     {
+        Server = new GatewayServer(FreePort());
+        Server.Start();
+    }
+
+    /// <summary>A loopback port nothing listens on now.</summary>
+    public static int FreePort()
+    {
         using var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-
-        Server = new GatewayServer(port);
-        Server.Start();
+        return port;
     }
 
     public GatewayServer Server { get; }
