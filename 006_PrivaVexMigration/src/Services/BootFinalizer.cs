@@ -9,8 +9,9 @@ namespace PrivaVex.Migration.Services;
 /// <summary>
 /// Engine §6.2 write step 5. After a successful copy, the cloned BCD store is removed (stale
 /// identifiers referenced source partitions). On UEFI a temporary letter is assigned to the cloned
-/// ESP, bcdboot /s is run with /f UEFI, and the ESP letter is removed again; on BIOS bootsect
-/// updates the boot code and bcdboot is run with /f BIOS.
+/// ESP, bcdboot /s is run with /f UEFI, and the ESP letter is removed again; on BIOS the cloned
+/// system volume is marked active, bootsect updates the boot code and bcdboot /s is run on that
+/// volume with /f BIOS.
 /// </summary>
 public sealed class BootFinalizer : IBootFinalizer
 {
@@ -99,6 +100,18 @@ public sealed class BootFinalizer : IBootFinalizer
                 }
                 else
                 {
+                    // The MBR code that bootsect writes boots the active partition, so the cloned
+                    // system volume is marked active first.
+                    var active = await RunDiskpartAsync(
+                        "select volume " + systemLetter + "\r\nactive\r\nexit\r\n", ct).ConfigureAwait(false);
+                    if (active.ExitCode != 0)
+                    {
+                        return Failure(firmware, "diskpart active failed with exit code "
+                            + active.ExitCode.ToString(CultureInfo.InvariantCulture) + ".", steps, warnings);
+                    }
+
+                    steps.Add("Marked the cloned system volume active.");
+
                     // On BIOS, bootsect rewrites the boot code of the system volume, and /mbr also
                     // rewrites the master boot record.
                     var bootsect = await RunToolAsync(
@@ -111,7 +124,7 @@ public sealed class BootFinalizer : IBootFinalizer
 
                     steps.Add("bootsect updated the cloned volume's boot code and MBR.");
 
-                    var bcd = await RunToolAsync("bcdboot", Quote(systemRoot) + " /f BIOS", ct)
+                    var bcd = await RunToolAsync("bcdboot", Quote(systemRoot) + " /s " + driveRoot + " /f BIOS", ct)
                         .ConfigureAwait(false);
                     if (bcd.ExitCode != 0)
                     {

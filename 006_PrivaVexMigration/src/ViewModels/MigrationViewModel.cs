@@ -1301,8 +1301,13 @@ public sealed class MigrationViewModel : ViewModelBase, IActivatable, IDisposabl
             ? "Partition " + progress.PartitionOrder.ToString(CultureInfo.InvariantCulture) + " of " + progress.PartitionCount.ToString(CultureInfo.InvariantCulture)
             : string.Empty;
 
-        _bytesCopied = progress.BytesCopied;
-        _totalBytes = progress.TotalBytes;
+        // Only copy reports carry the byte figures; the later phases report 0, which must not
+        // overwrite what the result tile shows.
+        if (progress.TotalBytes > 0)
+        {
+            _bytesCopied = progress.BytesCopied;
+            _totalBytes = progress.TotalBytes;
+        }
 
         if (!string.IsNullOrWhiteSpace(progress.Message))
             AppendLiveLog(PhaseDisplay(progress.Phase) + ": " + progress.Message);

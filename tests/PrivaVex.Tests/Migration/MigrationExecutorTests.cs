@@ -1,5 +1,6 @@
 using PrivaVex.Core.Configuration;
 using PrivaVex.Core.Diagnostics;
+using PrivaVex.Core.Native;
 using PrivaVex.Migration.Models;
 using PrivaVex.Migration.Services;
 using Xunit;
@@ -64,6 +65,24 @@ public sealed class MigrationExecutorTests
         Assert.False(File.Exists(runner.ScriptPath));
     }
 
+    [Theory]
+    [InlineData(0)]
+    [InlineData(5)]
+    public async Task FinalizeAsync_Bios_MarksTheClonedVolumeActive_ThenWritesBootCodeAndFilesToIt(int exitCode)
+    {
+        var runner = new ScriptReadingRunner(exitCode);
+        MigrationExecutionOptions options = Options();
+
+        BootFinalizeResult result = await new BootFinalizer(() => runner).FinalizeAsync(new BootFinalizeRequest
+        {
+            Target = options.Target, Plan = options.Plan, SystemVolumeLetter = 't', Firmware = FIRMWARE_TYPE.FirmwareTypeBios,
+        });
+
+        string[] all = ["diskpart select volume T\r\nactive\r\nexit\r\n", "bootsect /nt60 T: /mbr", "bcdboot \"T:\\Windows\" /s T: /f BIOS"];
+        Assert.Equal(exitCode == 0, result.Success);
+        Assert.Equal(exitCode == 0 ? all : all[..1], runner.Calls);
+    }
+
     private static MigrationExecutor Executor(Services s) => new(s, s, s, s, s, s);
 
     private static MigrationExecutionOptions Options(string erase = "ERASE")
@@ -83,9 +102,12 @@ public sealed class MigrationExecutorTests
         };
     }
 
-    /// <summary>Stands in for diskpart: reads the script file named by <c>/s "path"</c>.</summary>
-    private sealed class ScriptReadingRunner() : ProcessRunner("test-diskpart")
+    /// <summary>Stands in for the tools: for diskpart, reads the script file named by <c>/s "path"</c>.</summary>
+    private sealed class ScriptReadingRunner(int exitCode = 3) : ProcessRunner("test-diskpart")
     {
+        /// <summary>Each run as the program and its arguments, or diskpart and its script.</summary>
+        public List<string> Calls { get; } = [];
+
         public string? FileName { get; private set; }
 
         public string? ScriptPath { get; private set; }
@@ -95,9 +117,14 @@ public sealed class MigrationExecutorTests
         public override Task<ProcessResult> RunAsync(string fileName, string arguments, TimeSpan timeout, CancellationToken ct = default)
         {
             FileName = fileName;
-            ScriptPath = arguments.Split('"')[1];
-            Script = File.ReadAllText(ScriptPath);
-            return Task.FromResult(new ProcessResult { ExitCode = 3 });
+            if (fileName == "diskpart")
+            {
+                ScriptPath = arguments.Split('"')[1];
+                Script = File.ReadAllText(ScriptPath);
+            }
+
+            Calls.Add(fileName + " " + (fileName == "diskpart" ? Script : arguments));
+            return Task.FromResult(new ProcessResult { ExitCode = exitCode });
         }
     }
 
