@@ -213,10 +213,12 @@ namespace PrivaVex.Thermal.Services
         {
 #pragma warning disable CA1416
             // Any WMI exception, such as the root\wmi classes being absent, lands in the empty
-            // catch. A failure in the first query also skips the Win32_Battery fallback, so the
-            // result reports no battery.
+            // catch. A failure in the first query still falls through to the Win32_Battery
+            // fallback.
             try
             {
+                try
+                {
                 // 1. Try foundation WMI battery query (ROOT\WMI BatteryStaticData + BatteryFullChargedCapacity)
                 using (var searcher = new ManagementObjectSearcher(@"root\wmi", "SELECT * FROM BatteryStaticData"))
                 {
@@ -269,6 +271,8 @@ namespace PrivaVex.Thermal.Services
                         }
                     }
                 }
+                }
+                catch { /* fall back to Win32_Battery */ }
 
                 // 2. Fallback standard CIMV2 Win32_Battery query
                 using var stdSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_Battery");
@@ -292,7 +296,7 @@ namespace PrivaVex.Thermal.Services
             catch { /* ignore */ }
 #pragma warning restore CA1416
 
-            // Reached when no battery instance exists or any query threw.
+            // Reached when no battery instance exists or the fallback query threw.
             return new BatteryBenchmarkResult
             {
                 HasBattery = false,
