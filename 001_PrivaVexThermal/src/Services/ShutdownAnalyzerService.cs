@@ -268,8 +268,8 @@ namespace PrivaVex.Thermal.Services
             bool hasDiskReset = symptoms.Any(s => s.EventId == 129 || s.EventId == 11);
             bool hasBatteryCrit = symptoms.Any(s => s.EventId == 89);
             // hasWhea covers a WHEA 18 anchor in the cluster. The symptom check matches IDs 18, 19
-            // and 47 from any provider.
-            bool hasHwError = hasWhea || symptoms.Any(s => s.EventId == 18 || s.EventId == 19 || s.EventId == 47);
+            // and 47 from the WHEA-Logger provider only.
+            bool hasHwError = hasWhea || symptoms.Any(s => s.Source == "Microsoft-Windows-WHEA-Logger" && (s.EventId == 18 || s.EventId == 19 || s.EventId == 47));
 
             ShutdownIncidentType type;
             string title;
@@ -439,7 +439,7 @@ namespace PrivaVex.Thermal.Services
                 129 => "Storage Controller Reset: storahci reset issued (Disk I/O timeout).",
                 11 => "Disk Hardware Warning: Driver detected controller error on device.",
                 89 => "Battery Warning: System reached critical battery state.",
-                18 or 19 or 47 => "WHEA Architecture Hardware Error detected by Windows.",
+                18 or 19 or 47 when s.Provider == "Microsoft-Windows-WHEA-Logger" => "WHEA Architecture Hardware Error detected by Windows.",
                 _ => $"{s.Provider} event {s.Id} ({s.Level})"
             };
         }

@@ -71,6 +71,7 @@ public sealed class ShutdownAnalyzerServiceTests
     [InlineData(new[] { "41@60#80", "41@600" }, InvestigationVerdictLevel.Warning, "Warning: Blue Screen")]
     [InlineData(new[] { "41@60#80", "41@600", "89@1201", "41@1200" }, InvestigationVerdictLevel.Warning, "Warning: Instant Power Cut")]
     [InlineData(new[] { "41@60", "129@61" }, InvestigationVerdictLevel.Info, "Notice: 1 Unexpected")]
+    [InlineData(new[] { "41@60", "19@61" }, InvestigationVerdictLevel.Warning, "Warning: Instant Power Cut")]
     public async Task Analyze_VerdictFollowsThePrecedence(string[] specs, InvestigationVerdictLevel level, string verdict)
     {
         var report = await Analyze(specs);
