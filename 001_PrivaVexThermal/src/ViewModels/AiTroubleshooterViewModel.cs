@@ -213,6 +213,8 @@ public sealed class AiTroubleshooterViewModel : ViewModelBase
                 ExecuteSingleCommand.RaiseCanExecuteChanged();
                 ApproveAndExecuteAllCommand.RaiseCanExecuteChanged();
                 SendOutputsBackCommand.RaiseCanExecuteChanged();
+                NewChatCommand.RaiseCanExecuteChanged();
+                ExecuteQuickPromptCommand.RaiseCanExecuteChanged();
             }
         }
     }
@@ -337,7 +339,8 @@ public sealed class AiTroubleshooterViewModel : ViewModelBase
 
     /// <summary>
     /// IsBusy is cleared at once, without waiting for the running operation to observe the
-    /// cancellation. That operation's own finally block sets IsBusy to false again when it unwinds.
+    /// cancellation. That operation's own finally block leaves IsBusy alone if another operation
+    /// has started since.
     /// </summary>
     public void StopCurrentOperation()
     {
@@ -459,7 +462,7 @@ public sealed class AiTroubleshooterViewModel : ViewModelBase
         }
         finally
         {
-            IsBusy = false;
+            if (_activeCts?.Token == ct) IsBusy = false;
         }
     }
 
@@ -793,7 +796,7 @@ public sealed class AiTroubleshooterViewModel : ViewModelBase
         }
         finally
         {
-            IsBusy = false;
+            if (_activeCts?.Token == ct) IsBusy = false;
         }
     }
 
@@ -833,7 +836,7 @@ public sealed class AiTroubleshooterViewModel : ViewModelBase
         }
         finally
         {
-            IsBusy = false;
+            if (_activeCts?.Token == ct) IsBusy = false;
             ApproveAndExecuteAllCommand.RaiseCanExecuteChanged();
             SendOutputsBackCommand.RaiseCanExecuteChanged();
         }
@@ -883,9 +886,13 @@ public sealed class AiTroubleshooterViewModel : ViewModelBase
         {
             StatusMessage = "Batch execution stopped by technician.";
         }
+        catch (Exception ex)
+        {
+            StatusMessage = "Command execution error: " + ex.Message;
+        }
         finally
         {
-            IsBusy = false;
+            if (_activeCts?.Token == ct) IsBusy = false;
             ApproveAndExecuteAllCommand.RaiseCanExecuteChanged();
             SendOutputsBackCommand.RaiseCanExecuteChanged();
         }
