@@ -173,7 +173,7 @@ public sealed class ScsiSmartReader
         BinaryPrimitives.WriteUInt32LittleEndian(header[..4], MiniportHeaderSize);
         Encoding.ASCII.GetBytes("SCSIDISK").CopyTo(header.Slice(4, 8));
         BinaryPrimitives.WriteUInt32LittleEndian(header.Slice(12, 4), TimeoutSeconds);
-        BinaryPrimitives.WriteUInt32LittleEndian(header.Slice(16, 4), 0x0007C088);
+        BinaryPrimitives.WriteUInt32LittleEndian(header.Slice(16, 4), 0x001B0502);
         BinaryPrimitives.WriteUInt32LittleEndian(header.Slice(20, 4), 0);
         BinaryPrimitives.WriteUInt32LittleEndian(header.Slice(24, 4), (uint)payloadLength);
     }
