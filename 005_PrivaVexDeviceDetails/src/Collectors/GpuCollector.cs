@@ -54,6 +54,8 @@ namespace PrivaVex.DeviceDetails.Collectors
                     if (matchIndex >= 0)
                     {
                         matchedControllers[matchIndex] = true;
+                        // A claimed controller is not offered to later DXGI adapters.
+                        controllerNames[matchIndex] = null!;
                         controller = controllers[matchIndex];
                     }
 
