@@ -14,7 +14,7 @@ internal static class PdhGpuUtilizationReader
     /// <summary>
     /// PDH_MORE_DATA is the only status the sizing call may return before a buffer is allocated.
     /// </summary>
-    private const uint PdhMoreData = 0x80000BD2;
+    private const uint PdhMoreData = 0x800007D2;
     private const int SampleDelayMilliseconds = 120;
 
     [DllImport("pdh.dll", EntryPoint = "PdhOpenQueryW", ExactSpelling = true, CharSet = CharSet.Unicode)]
