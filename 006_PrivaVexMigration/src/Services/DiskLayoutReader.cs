@@ -291,7 +291,7 @@ public sealed partial class DiskLayoutReader
 
         // Trimming turns a root like "C:\" into "C:", so the path becomes the volume device \\.\C:
         // rather than its root directory.
-        return TryGetDiskNumber(@"\\.\" + Path.TrimEndingDirectorySeparator(root));
+        return TryGetDiskNumber(@"\\.\" + root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
     }
 
     /// <summary>
