@@ -138,6 +138,7 @@ public static class LayoutPlanner
         List<PlannedPartition> planned = new(createOrder.Count);
         PlannedPartition? currentContainer = null;
         long containerSourceOffset = 0;
+        long logicalCursor = 0;
         // With the default alignment, the first partition starts at 1 MiB (1,048,576), never at
         // offset 0.
         long cursor = effectiveAlignment;
@@ -155,13 +156,16 @@ public static class LayoutPlanner
             if (sourcePartition.IsLogical && currentContainer is not null)
             {
                 // Re-root the logical at its container's new offset with the source's
-                // aligned container-relative spacing.
+                // aligned container-relative spacing, never before the previous logical's end.
                 long containerRelativeSource = sourcePartition.OffsetBytes - containerSourceOffset;
-                long containerRelativeNew = AlignUp(containerRelativeSource, effectiveAlignment);
+                long containerRelativeNew = Math.Max(
+                    AlignUp(containerRelativeSource, effectiveAlignment),
+                    logicalCursor);
                 offset = currentContainer.TargetOffsetBytes + containerRelativeNew;
                 // A logical does not advance the cursor; its space is reserved by the container's
                 // size from containerRequired.
                 size = AlignUp(sourcePartition.SizeBytes, effectiveAlignment);
+                logicalCursor = containerRelativeNew + size;
             }
             else
             {
@@ -219,6 +223,7 @@ public static class LayoutPlanner
             {
                 currentContainer = planPartition;
                 containerSourceOffset = sourcePartition.OffsetBytes;
+                logicalCursor = 0;
             }
             else if (!sourcePartition.IsLogical)
             {
@@ -462,7 +467,8 @@ public static class LayoutPlanner
 
             // The container's own aligned size is the floor, even when its logicals need less.
             long needed = AlignUp(container.SizeBytes, alignment);
-            foreach (SourcePartition logical in source.Partitions)
+            long logicalEnd = 0;
+            foreach (SourcePartition logical in source.Partitions.OrderBy(p => p.OffsetBytes))
             {
                 // Only logicals starting within [container offset, container end) count toward
                 // this container.
@@ -475,8 +481,11 @@ public static class LayoutPlanner
 
                 // For example, a 10 MiB container with a 9.5 MiB logical at relative 63 KiB gives
                 // 1 MiB + 10 MiB = 11 MiB, which exceeds the 10 MiB floor.
-                long relativeStart = AlignUp(logical.OffsetBytes - container.OffsetBytes, alignment);
-                needed = Math.Max(needed, relativeStart + AlignUp(logical.SizeBytes, alignment));
+                long relativeStart = Math.Max(
+                    AlignUp(logical.OffsetBytes - container.OffsetBytes, alignment),
+                    logicalEnd);
+                logicalEnd = relativeStart + AlignUp(logical.SizeBytes, alignment);
+                needed = Math.Max(needed, logicalEnd);
             }
 
             required[sourceIndex] = AlignUp(needed, alignment);

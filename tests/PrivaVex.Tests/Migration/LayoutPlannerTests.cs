@@ -51,6 +51,25 @@ public sealed class LayoutPlannerTests
             DiskpartScriptBuilder.BuildLayoutScript(plan));
     }
 
+    [Fact]
+    public void MbrSource_UnalignedLogicalsNeitherOverlapNorLeaveTheContainer()
+    {
+        // Each logical starts one 63-sector track after its EBR, and the first one ends 512 bytes past 1 MiB.
+        const long Track = 63 * 512;
+        DiskLayout source = Disk(0, 16, PartitionStyle.Mbr,
+            Part(0, 1, 1, 3, PartitionStyle.Mbr, PartitionKind.Windows, typeByte: 0x07),
+            Part(1, 0, 4, 3, PartitionStyle.Mbr, PartitionKind.Extended, typeByte: 0x0F, container: true),
+            new SourcePartition { Index = 2, PartitionNumber = 5, OffsetBytes = 4 * MiB + Track, SizeBytes = MiB + 512, Style = PartitionStyle.Mbr, Kind = PartitionKind.Data, TypeByte = 0x07, IsLogical = true },
+            new SourcePartition { Index = 3, PartitionNumber = 6, OffsetBytes = 5 * MiB + 512 + 2 * Track, SizeBytes = MiB, Style = PartitionStyle.Mbr, Kind = PartitionKind.Data, TypeByte = 0x07, IsLogical = true });
+
+        MigrationPlan plan = LayoutPlanner.Plan(source, Disk(1, 32, PartitionStyle.Mbr));
+
+        Assert.True(plan.IsSuccess);
+        PlannedPartition[] logicals = plan.Partitions.Where(p => p.IsLogical).ToArray();
+        Assert.True(logicals[1].TargetOffsetBytes >= logicals[0].TargetEndBytes);
+        Assert.True(plan.Partitions.Single(p => p.IsExtendedContainer).TargetEndBytes >= logicals[1].TargetEndBytes);
+    }
+
     [Theory]
     [InlineData("empty", "no partitions")]
     [InlineData("smaller", "smaller than the source")]
