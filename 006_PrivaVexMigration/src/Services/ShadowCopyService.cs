@@ -125,11 +125,32 @@ public sealed class ShadowCopyService : IShadowCopyService
     }
 
     /// <inheritdoc/>
-    Task<ShadowCopySet> IShadowCopyService.CreateAsync(
+    async Task<ShadowCopySet> IShadowCopyService.CreateAsync(
         DiskLayout source,
         IList<ShadowCopyInfo> createdSink,
-        CancellationToken ct) =>
-        CreateAsync(source, createdSink as List<ShadowCopyInfo> ?? CopySink(createdSink), ct);
+        CancellationToken ct)
+    {
+        if (createdSink is List<ShadowCopyInfo> list)
+        {
+            return await CreateAsync(source, list, ct).ConfigureAwait(false);
+        }
+
+        // Shadows created into the copy are handed back to the caller's sink, even when the run
+        // is cancelled or throws.
+        List<ShadowCopyInfo> copy = CopySink(createdSink);
+        int before = copy.Count;
+        try
+        {
+            return await CreateAsync(source, copy, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            for (int i = before; i < copy.Count; i++)
+            {
+                createdSink?.Add(copy[i]);
+            }
+        }
+    }
 
     /// <summary>
     /// Copies an <see cref="IList{T}"/> to a new <see cref="List{T}"/> when the caller-supplied
