@@ -6,7 +6,7 @@ namespace PrivaVex.BootRepair.Services;
 
 /// <summary>
 /// Existence-only discovery of BCD store candidates on locally mounted fixed volumes.
-/// Per Parity Matrix REQ-FR-180, the locator does NOT invent hidden volume mounts: the EFI
+/// The locator does NOT invent hidden volume mounts: the EFI
 /// System Partition is never assigned a drive letter here — only fixed volumes that already
 /// report a root directory are probed, and only by checking the well-known BCD paths.
 /// </summary>

@@ -8,7 +8,7 @@ namespace PrivaVex.BootRepair.Services;
 /// <summary>
 /// Pure parsing and normalisation for the read-only <c>manage-bde -status &lt;drive&gt;</c> output.
 /// Kept off the probe so it is directly unit-testable; absence/failure of <c>manage-bde.exe</c> maps to
-/// <see cref="VolumeLockState.Unknown"/>, i.e. "not determined", never a blocker (REQ-FR-180).
+/// <see cref="VolumeLockState.Unknown"/>, i.e. "not determined", never a blocker.
 /// </summary>
 public static class BitLockerStatus
 {
@@ -22,7 +22,7 @@ public static class BitLockerStatus
     /// Classifies the result of a read-only <c>manage-bde -status &lt;drive&gt;</c> call.
     /// A timed-out, unreachable, or non-zero-exit run never blocks repair — those map to
     /// <see cref="VolumeLockState.Unknown"/>, the precautionary "not determined" posture shared
-    /// with the TPM/SecureBoot probes (REQ-COH-110, REQ-FR-180).
+    /// with the TPM/SecureBoot probes.
     /// </summary>
     /// <param name="result">Outcome of the <c>manage-bde</c> call.</param>
     /// <returns>The normalised lock state for the drive.</returns>

@@ -11,7 +11,7 @@ using PrivaVex.Core.Mvvm;
 namespace PrivaVex.BootRepair.ViewModels;
 
 /// <summary>
-/// ViewModel for the Boot Repair tool (Parity Matrix row 20, REQ-FR-180).
+/// ViewModel for the Boot Repair tool.
 /// Owns the detect/repair workflow, the destructive-repair confirmation gate and the repair log.
 /// </summary>
 public sealed class BootRepairViewModel : ViewModelBase, IActivatable, IDisposable
@@ -78,7 +78,7 @@ public sealed class BootRepairViewModel : ViewModelBase, IActivatable, IDisposab
     public RelayCommand CancelConfirmationCommand { get; }
     public RelayCommand DismissErrorCommand { get; }
 
-    /// <summary>Read-only disclosure shown in the footer (REQ-FR-180).</summary>
+    /// <summary>Read-only disclosure shown in the footer.</summary>
     public string Footnote => "Repairs cover Windows installations visible from this Windows only — " +
                               "WinPE/WinRE recovery media is out of scope.";
 

@@ -5,8 +5,8 @@ namespace PrivaVex.DeviceDetails.Collectors
     using PrivaVex.DeviceDetails.Parsing;
 
     /// <summary>
-    /// Section 1.1 - Expansion Slots. SMBIOS Type 9 inventory joined against drives and RAM; every finding
-    /// is firmware-reported (requirements 1.1.2.3-1.1.2.12).
+    /// Expansion slots: SMBIOS Type 9 inventory joined against drives and RAM; every finding
+    /// is firmware-reported.
     /// </summary>
     public sealed class ExpansionSlotCollector
     {
@@ -51,7 +51,7 @@ namespace PrivaVex.DeviceDetails.Collectors
                         "Firmware did not expose any SMBIOS Type 9 system slots.", now);
                 }
 
-                // Requirement 1.1.2.3: classify from SMBIOS alone, no third-party data.
+                // Classify from SMBIOS alone, no third-party data.
                 var buckets = new Dictionary<ExpansionSlotCategory, List<SystemSlot>>();
                 foreach (var slot in slots)
                 {
@@ -97,7 +97,7 @@ namespace PrivaVex.DeviceDetails.Collectors
             }
         }
 
-        // Requirement 1.1.2.5: Total = Free + In-use by construction.
+        // Total = Free + In-use by construction.
         private ExpansionSlotGroup BuildGroup(ExpansionSlotCategory category, List<SystemSlot> slots)
         {
             // Total is the slot count and Free is counted here, so In-use is always Total minus

@@ -5,9 +5,9 @@ namespace PrivaVex.DeviceDetails.Collectors
     using PrivaVex.Thermal.Models;
 
     /// <summary>
-    /// Section 1.2 - Graphics Card. DXGI adapters are enumerated first and matched by name onto
+    /// Graphics card: DXGI adapters are enumerated first and matched by name onto
     /// Win32_VideoController; adapters reported only by WMI follow. Every missing value carries a
-    /// reviewer-facing reason instead of a silent 0 (requirement 1.2.3.1).
+    /// reviewer-facing reason instead of a silent 0.
     /// </summary>
     public sealed class GpuCollector
     {
@@ -119,7 +119,7 @@ namespace PrivaVex.DeviceDetails.Collectors
                 StaticVramBytes = staticVram,
                 BudgetBytes = budget,
                 VramTotalBytes = total,
-                VramUsedBytes = dxgi?.LocalUsageBytes,   // Requirement 1.2.2.1: dedicated counter only.
+                VramUsedBytes = dxgi?.LocalUsageBytes,   // Dedicated counter only.
                 VramSharedBytes = dxgi?.NonLocalUsageBytes,
                 VramSource = effectiveSource,
                 IsVramApproximate = approximate,
@@ -184,7 +184,7 @@ namespace PrivaVex.DeviceDetails.Collectors
         private (double? Utilization, double? Temperature, string? UtilizationReason, string? TemperatureReason)
             ResolveSensors(string? name, DxgiAdapterInfo? dxgi, int ordinal)
         {
-            // Sensors: match by name, fall back to the only sensor when there is exactly one (requirement 1.2.7.2).
+            // Sensors: match by name, fall back to the only sensor when there is exactly one.
             GpuSensorInfo? sensor = null;
             if (_sensors.Count > 0)
             {
@@ -197,7 +197,7 @@ namespace PrivaVex.DeviceDetails.Collectors
             var utilization = sensor?.UtilizationPercent;
             var temperature = sensor?.TemperatureCelsius;
 
-            // PDH is slot-scoped through the adapter LUID (requirement 1.2.6.1). The total counter is only
+            // PDH is slot-scoped through the adapter LUID. The total counter is only
             // used when it cannot be misattributed.
             if (utilization is null && _pdh.Value is { } pdh)
             {

@@ -7,7 +7,7 @@ namespace PrivaVex.DeviceDetails.Collectors
 
     /// <summary>
     /// Exact VRAM size for every adapter from the display-class registry, where qwMemorySize is a true
-    /// 64-bit value with no 4 GB wrap (requirement 1.2.2.1). Empty when nothing is readable - the caller
+    /// 64-bit value with no 4 GB wrap. Empty when nothing is readable - the caller
     /// keeps AdapterRAM and flags the known uint32 cap.
     /// </summary>
     internal static class GpuRegistryVramReader

@@ -3,8 +3,7 @@ namespace PrivaVex.DeviceDetails.Collectors
     using PrivaVex.DeviceDetails.Models;
 
     /// <summary>
-    /// Section 1.5 - Device Identity. Pure aggregation over the shared snapshot and the SMBIOS data
-    /// (requirement 1.5.2.1).
+    /// Device identity: pure aggregation over the shared snapshot and the SMBIOS data.
     /// </summary>
     public sealed class IdentityCollector
     {
@@ -31,7 +30,7 @@ namespace PrivaVex.DeviceDetails.Collectors
                 // value falls through to SMBIOS. OS fields have no SMBIOS fallback.
                 var details = new DeviceIdentityInfo
                 {
-                    // Requirement 1.5.2.2: WMI first, SMBIOS second.
+                    // WMI first, SMBIOS second.
                     Manufacturer = FirstNonEmpty(_wmi.Manufacturer, system?.Manufacturer),
                     Model = FirstNonEmpty(_wmi.Model, system?.ProductName),
                     SerialNumber = FirstNonEmpty(_wmi.BiosSerialNumber, system?.SerialNumber),

@@ -7,7 +7,7 @@ using PrivaVex.Migration.Models;
 namespace PrivaVex.Migration.Services;
 
 /// <summary>
-/// Engine §6.2 write step 5. After a successful copy, the cloned BCD store is removed (stale
+/// After a successful copy, the cloned BCD store is removed (stale
 /// identifiers referenced source partitions). On UEFI a temporary letter is assigned to the cloned
 /// ESP, bcdboot /s is run with /f UEFI, and the ESP letter is removed again; on BIOS the cloned
 /// system volume is marked active, bootsect updates the boot code and bcdboot /s is run on that

@@ -7,7 +7,7 @@ using PrivaVex.Migration.Models;
 namespace PrivaVex.Migration.Services;
 
 /// <summary>
-/// Post-copy verification (requirements §11.3). SizeCheck mode compares the first and last 8 MB of
+/// Post-copy verification. SizeCheck mode compares the first and last 8 MB of
 /// each partition's written ranges; Full mode compares every written range. The optional
 /// <c>chkdsk</c> pass counts only a zero exit code as a pass.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace PrivaVex.Migration.ViewModels;
 
 /// <summary>
-/// One row of the Review screen's partition-map preview (requirements §6.5 screen 4): an "as is"
+/// One row of the Review screen's partition-map preview: an "as is"
 /// partition, a resized copy, the unallocated grow space, or an unselected partition left
 /// behind. Pre-formatted for display; view-bound, never persisted.
 /// </summary>
@@ -10,7 +10,7 @@ public sealed class PartitionMapRow
     /// <summary>Gets the display label, e.g. "Partition 3 EFI system partition" or "Unallocated (grow)".</summary>
     public string Label { get; init; } = string.Empty;
 
-    /// <summary>Gets the pre-formatted size text (drive-letter sizes per §5.6), e.g. "259 MB" or "107 GB".</summary>
+    /// <summary>Gets the pre-formatted size text (drive-letter sizes), e.g. "259 MB" or "107 GB".</summary>
     public string SizeText { get; init; } = string.Empty;
 
     /// <summary>Gets the pre-formatted target-offset text, e.g. "822 MB"; empty for the grow row.</summary>

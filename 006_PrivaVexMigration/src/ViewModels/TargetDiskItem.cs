@@ -3,7 +3,7 @@ using PrivaVex.Migration.Models;
 namespace PrivaVex.Migration.ViewModels;
 
 /// <summary>
-/// Wraps a candidate <see cref="DiskListItem"/> with the hard-rule refusals (§4.5) that apply
+/// Wraps a candidate <see cref="DiskListItem"/> with the hard-rule refusals that apply
 /// to the active migration's source disk. Binds to the "Select target" <c>ListView</c>.
 /// </summary>
 public sealed class TargetDiskItem
