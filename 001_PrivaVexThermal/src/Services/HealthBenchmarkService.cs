@@ -330,8 +330,7 @@ namespace PrivaVex.Thermal.Services
                 }
 
                 // 2. CPU specific package temperature
-                var cpuReader = new CpuTemperatureReader();
-                var cpuC = cpuReader.TryReadCelsius(out string _);
+                var cpuC = new CpuTemperatureReader().TryReadCelsius(out string _);
                 if (cpuC.HasValue && cpuC.Value > 0)
                 {
                     readings.Add($"CPU ACPI Package: {cpuC.Value:F1}°C");

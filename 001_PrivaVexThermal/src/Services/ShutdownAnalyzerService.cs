@@ -226,8 +226,7 @@ namespace PrivaVex.Thermal.Services
                     })
                     .ToList();
 
-                var incident = BuildIncident(cluster, primary, matchedSymptoms);
-                incidents.Add(incident);
+                incidents.Add(BuildIncident(cluster, primary, matchedSymptoms));
             }
 
             return incidents;

@@ -682,8 +682,7 @@ public sealed class AiTroubleshooterViewModel : ViewModelBase
         {
             // IsConfigLoaded becomes true once credentials are fetched, even if no token is
             // configured. The badge therefore turns green while the status reads Token Required.
-            var creds = await _service.FetchCredentialsAsync(EndpointUrl);
-            _credentials = creds;
+            _credentials = await _service.FetchCredentialsAsync(EndpointUrl);
             IsConfigLoaded = true;
             OnPropertyChanged(nameof(ModelName));
             OnPropertyChanged(nameof(GatewayHost));

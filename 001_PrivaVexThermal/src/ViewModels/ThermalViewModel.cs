@@ -48,7 +48,7 @@ public sealed class ThermalViewModel : ViewModelBase, IActivatable, IDisposable
     /// <summary>
     /// Holds at most 50000 entries. Log mirrors it and is trimmed to the same capacity.
     /// </summary>
-    private readonly SensorLogBuffer _logBuffer = new(50000);
+    private readonly SensorLogBuffer _logBuffer = new(SensorLogBuffer.DefaultCapacity);
     private readonly Dictionary<string, SensorRowViewModel> _rows = new(StringComparer.Ordinal);
     private readonly Dictionary<string, double?> _previousValues = new(StringComparer.Ordinal);
     private readonly Dictionary<string, SensorStatus> _previousStatus = new(StringComparer.Ordinal);
@@ -84,7 +84,7 @@ public sealed class ThermalViewModel : ViewModelBase, IActivatable, IDisposable
     private string _statusText = "Starting the sensor monitor…";
     private string _providerNote = string.Empty;
     private DateTime? _lastUpdated;
-    private DateTime _lastLogUtc = DateTime.MinValue;
+    private DateTime _lastLogTime = DateTime.MinValue;
     private bool _showNoTemperatureBanner;
     private bool _hasCpuTemperatureHint;
     private string _thresholdText = string.Empty;
@@ -980,8 +980,8 @@ public sealed class ThermalViewModel : ViewModelBase, IActivatable, IDisposable
                 continue;
             }
 
-            var field = FieldOfProvider(status.Name);
-            if (field == group && !string.IsNullOrWhiteSpace(status.Reason))
+            var providerGroup = GroupOfProvider(status.Name);
+            if (providerGroup == group && !string.IsNullOrWhiteSpace(status.Reason))
             {
                 return status.Reason;
             }
@@ -994,7 +994,7 @@ public sealed class ThermalViewModel : ViewModelBase, IActivatable, IDisposable
     /// Matches by name prefix, ignoring case. A name with none of these prefixes gives null and
     /// never supplies a placeholder reason.
     /// </summary>
-    private static SensorGroup? FieldOfProvider(string name)
+    private static SensorGroup? GroupOfProvider(string name)
     {
         if (name.StartsWith("Disk", StringComparison.OrdinalIgnoreCase))
         {
@@ -1025,9 +1025,8 @@ public sealed class ThermalViewModel : ViewModelBase, IActivatable, IDisposable
     {
         var alert = _config.Temperature.Alert;
         var label = TemperatureUnitFormatter.UnitLabel(unit);
-        var culture = CultureInfo.InvariantCulture;
         return string.Format(
-            culture,
+            CultureInfo.InvariantCulture,
             "Alerts  ·  CPU {0}/{1} {2}  ·  GPU {3}/{4} {2}  ·  Disk {5}/{6} {2}",
             TemperatureUnitFormatter.FormatValue(alert.Cpu.WarnC, unit),
             TemperatureUnitFormatter.FormatValue(alert.Cpu.CritC, unit),
@@ -1453,13 +1452,13 @@ public sealed class ThermalViewModel : ViewModelBase, IActivatable, IDisposable
         // interval, every second snapshot is logged, because a gap of exactly 1 s passes the
         // check.
         var interval = TimeSpan.FromSeconds(Math.Max(1, _config.Temperature.LoggingIntervalSeconds));
-        if (timestamp - _lastLogUtc < interval)
+        if (timestamp - _lastLogTime < interval)
         {
             return false;
         }
 
         // The last-log time advances only when a batch is actually logged.
-        _lastLogUtc = timestamp;
+        _lastLogTime = timestamp;
         return true;
     }
 
@@ -1542,7 +1541,7 @@ public sealed class ThermalViewModel : ViewModelBase, IActivatable, IDisposable
         // records rows, as the error message states.
         IsLogging = true;
         // MinValue makes sure the first snapshot after starting is always logged.
-        _lastLogUtc = DateTime.MinValue;
+        _lastLogTime = DateTime.MinValue;
 
         if (_config.Temperature.Logging.Mode != TemperatureLogMode.File)
         {
