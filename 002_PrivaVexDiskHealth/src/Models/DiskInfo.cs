@@ -106,9 +106,9 @@ public sealed class DiskInfo
             var segments = $"{MediaTypeText} - {CapacityText}";
             // Only a positive rpm is appended, so a null or 0 rpm leaves just media and capacity.
             // RpmText still shows "0 rpm" for 0.
-            if (Rpm is { } ra && ra > 0)
+            if (Rpm is { } rpm && rpm > 0)
             {
-                segments = $"{segments} - {ra.ToString(CultureInfo.InvariantCulture)} rpm";
+                segments = $"{segments} - {rpm.ToString(CultureInfo.InvariantCulture)} rpm";
             }
 
             return segments;
@@ -138,9 +138,9 @@ public sealed class DiskInfo
     /// Shows at most one decimal and drops a trailing zero: 38.56 shows "38.6" and 40.0 shows "40".
     /// </summary>
     public string TemperatureText =>
-        TemperatureCelsius is not { } coordinateC
+        TemperatureCelsius is not { } celsius
         ? "-"
-        : $"{coordinateC.ToString("0.#", CultureInfo.InvariantCulture)} °C";
+        : $"{celsius.ToString("0.#", CultureInfo.InvariantCulture)} °C";
 
     /// <summary>
     /// A whitespace-only source shows "-", the same as a missing one.

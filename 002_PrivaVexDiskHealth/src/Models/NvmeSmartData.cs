@@ -24,15 +24,15 @@ public sealed record NvmeSmartData(
     /// </summary>
     public bool HasCriticalWarnings => CriticalWarning is not 0;
     public bool AvailableSpareBelowThreshold =>
-        NvmeCriticalWarning.IsSet(CriticalWarning, 0x01);
+        NvmeCriticalWarning.IsSet(CriticalWarning, NvmeCriticalWarning.AvailableSpareBelowThreshold);
     public bool TemperatureThresholdExceeded =>
-        NvmeCriticalWarning.IsSet(CriticalWarning, 0x02);
+        NvmeCriticalWarning.IsSet(CriticalWarning, NvmeCriticalWarning.TemperatureThreshold);
     public bool DegradedReliability =>
-        NvmeCriticalWarning.IsSet(CriticalWarning, 0x04);
+        NvmeCriticalWarning.IsSet(CriticalWarning, NvmeCriticalWarning.DegradedReliability);
     public bool ReadOnlyMode =>
-        NvmeCriticalWarning.IsSet(CriticalWarning, 0x08);
+        NvmeCriticalWarning.IsSet(CriticalWarning, NvmeCriticalWarning.ReadOnlyMode);
     public bool VolatileMemoryBackupFailed =>
-        NvmeCriticalWarning.IsSet(CriticalWarning, 0x10);
+        NvmeCriticalWarning.IsSet(CriticalWarning, NvmeCriticalWarning.VolatileMemoryBackupFailed);
 
     public ulong? DataUnitsRead { get; init; }
     public ulong? DataUnitsWritten { get; init; }

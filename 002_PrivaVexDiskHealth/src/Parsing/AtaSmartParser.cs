@@ -226,10 +226,10 @@ public static class AtaSmartParser
             return AtaSmartSupport.Unknown;
         }
 
-        var atai = BinaryPrimitives.ReadUInt16LittleEndian(sector.Slice(commandSetSupportedWordByteIndex, 2));
-        var smartCommands = BinaryPrimitives.ReadUInt16LittleEndian(sector.Slice(commandSetEnabledWordByteIndex, 2));
-        var supported = (atai & 0x0001) != 0;
-        var enabled = (smartCommands & 0x0001) != 0;
+        var commandSetSupported = BinaryPrimitives.ReadUInt16LittleEndian(sector.Slice(commandSetSupportedWordByteIndex, 2));
+        var commandSetEnabled = BinaryPrimitives.ReadUInt16LittleEndian(sector.Slice(commandSetEnabledWordByteIndex, 2));
+        var supported = (commandSetSupported & 0x0001) != 0;
+        var enabled = (commandSetEnabled & 0x0001) != 0;
         // Support decides first: an enabled bit without the support bit still reports Unsupported.
         if (!supported)
         {

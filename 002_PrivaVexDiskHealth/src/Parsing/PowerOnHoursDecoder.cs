@@ -293,7 +293,7 @@ public static class PowerOnHoursDecoder
     {
         // Only the low 24 bits count. Raw 0xFF0DA9D3 masks to 0x0DA9D3 = 895443, giving 895443 -
         // 894803 = 640.
-        uint value = (uint)(raw & 0x00FFFFFF);
+        uint value = (uint)(raw & IntelMilliSecondValueMask);
         return value >= IntelMilliSecondOrigin
             ? (long)(value - IntelMilliSecondOrigin)
             : 0;

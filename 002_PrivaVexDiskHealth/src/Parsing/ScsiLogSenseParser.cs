@@ -52,19 +52,19 @@ public static class ScsiLogSenseParser
             }
 
             // 0..150 is taken as degrees Celsius
-            short value2 = BinaryPrimitives.ReadInt16BigEndian(value);
+            short reading = BinaryPrimitives.ReadInt16BigEndian(value);
             // The value is read as signed, so words of 0x8000 and above are negative and fall
             // outside both bands.
-            if (value2 is >= 0 and <= 150)
+            if (reading is >= 0 and <= 150)
             {
-                return value2;
+                return reading;
             }
 
             // 201..450 is taken as Kelvin; any other value moves on to the next parameter
-            if (value2 > 200 && value2 <= 450)
+            if (reading > 200 && reading <= 450)
             {
                 // For example, 313 gives 39.85. Values from 151 to 200 fit neither band.
-                return value2 - 273.15;
+                return reading - 273.15;
             }
         }
 

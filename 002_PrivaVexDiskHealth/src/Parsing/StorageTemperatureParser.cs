@@ -33,12 +33,12 @@ public static class StorageTemperatureParser
             {
                 break;
             }
-            short kelvin = BinaryPrimitives.ReadInt16LittleEndian(buffer.Slice(valueOffset, 2));
+            short celsius = BinaryPrimitives.ReadInt16LittleEndian(buffer.Slice(valueOffset, 2));
             // Plausibility guard: accept only non-zero readings between -40 and 150 degrees Celsius.
-            if (kelvin > -40 && kelvin < 150 && kelvin != 0)
+            if (celsius > -40 && celsius < 150 && celsius != 0)
             {
                 // The first accepted reading is returned unchanged as the Celsius result.
-                return kelvin;
+                return celsius;
             }
         }
         return null;

@@ -29,10 +29,10 @@ public static class AtaReadLogExt
     public static (AtaTaskFile Current, AtaTaskFile Previous) BuildTaskFiles(
         uint logAddress,
         byte sectorCount,
-        byte driveHead = 0x40)
+        byte driveHead = AtaTaskFile.DriveHeadLba)
     {
         var current = new AtaTaskFile(
-            0x2F,
+            AtaTaskFile.CommandReadLogExt,
             (byte)(logAddress & 0xFF),
             sectorCount,
             (byte)((logAddress >> 16) & 0xFF),
@@ -53,7 +53,7 @@ public static class AtaReadLogExt
     /// <summary>
     /// Builds the 16-byte SAT ATA PASS-THROUGH CDB for the same READ LOG EXT.
     /// </summary>
-    public static byte[] BuildSatCdb(uint logAddress, byte sectorCount, byte driveHead = 0x40)
+    public static byte[] BuildSatCdb(uint logAddress, byte sectorCount, byte driveHead = AtaTaskFile.DriveHeadLba)
     {
         // Uses the same task files as Send, so the CDB and the pass-through path address the same
         // log.

@@ -81,7 +81,7 @@ public sealed class AtaSmartReader
     /// decoder.</param>
     public AtaSmartResult Read(string devicePath, STORAGE_BUS_TYPE busType, string? model = null, string? serial = null, string? firmware = null)
     {
-        using SafeFileHandle? handle = NativeMethods.OpenDevice(devicePath, NativeMethods.GENERIC_READ | NativeMethods.GENERIC_WRITE, 3u);
+        using SafeFileHandle? handle = NativeMethods.OpenDevice(devicePath, NativeMethods.GENERIC_READ | NativeMethods.GENERIC_WRITE, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
         // Opening failed, so no transport is attempted.
         if (handle is null)
         {
@@ -125,7 +125,7 @@ public sealed class AtaSmartReader
     /// </summary>
     public byte[]? ReadLogExt(string devicePath, uint logAddress, byte sectorCount = 1)
     {
-        using SafeFileHandle? handle = NativeMethods.OpenDevice(devicePath, NativeMethods.GENERIC_READ | NativeMethods.GENERIC_WRITE, 3u);
+        using SafeFileHandle? handle = NativeMethods.OpenDevice(devicePath, NativeMethods.GENERIC_READ | NativeMethods.GENERIC_WRITE, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
         if (handle is null)
         {
             return null;
@@ -166,12 +166,11 @@ public sealed class AtaSmartReader
         byte[]? identify = identifyResult.HasValue ? identifyResult.Value.Data : null;
         byte[]? data = readDataResult.HasValue ? readDataResult.Value.Data : null;
         byte[]? thresholds = readThresholdsResult.HasValue ? readThresholdsResult.Value.Data : null;
-        AtaCommandResult? returnStatus = returnStatusResult;
         return new AtaAttempt(
             identify,
             data,
             thresholds,
-            returnStatus);
+            returnStatusResult);
     }
 
     private static AtaAttempt ReadViaSat(SafeFileHandle handle) => new(
@@ -181,9 +180,9 @@ public sealed class AtaSmartReader
         ReturnStatus: null);
 
     private static AtaAttempt ReadViaSatBridge(SafeFileHandle handle, SatBridgeFamily family) => new(
-        ScsiAtaPassThrough.SendViaBridge(handle, AtaTaskFile.Identify(), order: family),
-        ScsiAtaPassThrough.SendViaBridge(handle, AtaTaskFile.Smart(AtaSmartCommand.ReadData), order: family),
-        ScsiAtaPassThrough.SendViaBridge(handle, AtaTaskFile.Smart(AtaSmartCommand.ReadThresholds), order: family),
+        ScsiAtaPassThrough.SendViaBridge(handle, AtaTaskFile.Identify(), family: family),
+        ScsiAtaPassThrough.SendViaBridge(handle, AtaTaskFile.Smart(AtaSmartCommand.ReadData), family: family),
+        ScsiAtaPassThrough.SendViaBridge(handle, AtaTaskFile.Smart(AtaSmartCommand.ReadThresholds), family: family),
         ReturnStatus: null);
 
     private static AtaAttempt ReadViaDfp(SafeFileHandle handle) => new(
@@ -314,7 +313,7 @@ public sealed class AtaSmartReader
         {
             if (isUsb)
             {
-                if (ScsiAtaPassThrough.SendViaBridge(handle, AtaTaskFile.Identify(), order: family) is not null)
+                if (ScsiAtaPassThrough.SendViaBridge(handle, AtaTaskFile.Identify(), family: family) is not null)
                 {
                     return "the SAT bridge path";
                 }
@@ -365,7 +364,7 @@ public sealed class AtaSmartReader
 
         // The bridge CDB is tried only on USB. On fixed disks ENABLE goes from ATA pass-through
         // straight to DFP, and the SAT path is not used.
-        if (isUsb && ScsiAtaPassThrough.SendViaBridge(handle, enable, dataIn: false, order: family) is not null)
+        if (isUsb && ScsiAtaPassThrough.SendViaBridge(handle, enable, dataIn: false, family: family) is not null)
         {
             return $"the SAT bridge CDB ({BridgeDetector.FamilyName(family)})";
         }
@@ -416,14 +415,14 @@ public sealed class AtaSmartReader
         bool? returnStatusValue = returnStatus.HasValue ? DetermineReturnStatus(returnStatus.Value) : null;
         long? powerOnHoursRaw = AtaSmartParser.TryGetPowerOnHours(attributes);
         long? powerOnHoursHours = null;
-        string? powerOnHoursFormat = null;
+        string? powerOnHoursRuleNote = null;
         // A negative raw value is not decoded into hours, but it is still reported as the raw
         // power-on value.
         if (powerOnHoursRaw is { } raw && raw >= 0)
         {
             int? ataMajor = identifyBytes is not null ? AtaSmartParser.ParseAtaMajorVersion(identifyBytes) : null;
             bool? sata300 = identifyBytes is not null ? AtaSmartParser.ParseSata300OrBetter(identifyBytes) : null;
-            (powerOnHoursHours, powerOnHoursFormat) = PowerOnHoursDecoder.Decode(
+            (powerOnHoursHours, powerOnHoursRuleNote) = PowerOnHoursDecoder.Decode(
                 (ulong)raw, model, serial, firmware, ataMajor, sata300);
         }
 
@@ -435,7 +434,7 @@ public sealed class AtaSmartReader
             AtaSmartParser.TryGetTemperatureCelsius(attributes),
             returnStatusValue,
             powerOnHoursRaw,
-            powerOnHoursFormat);
+            powerOnHoursRuleNote);
     }
 
     /// <summary>
@@ -472,7 +471,7 @@ public sealed class AtaSmartReader
         {
             return false;
         }
-        else if (cylinderLow == 0x4F && cylinderHigh == 0xC2)
+        else if (cylinderLow == AtaTaskFile.SmartCylinderLow && cylinderHigh == AtaTaskFile.SmartCylinderHigh)
         {
             return true;
         }
@@ -519,8 +518,7 @@ public sealed class AtaSmartReader
         // The output matches the input size because the driver writes back the completed packet
         // followed by the data.
         var outputBuffer = new byte[bufferLength];
-        // IOCTL_ATA_PASS_THROUGH
-        if (!NativeMethods.TryDeviceIoControl(handle, 0x4D02Cu, packetBuffer, outputBuffer, out _))
+        if (!NativeMethods.TryDeviceIoControl(handle, NativeMethods.IOCTL_ATA_PASS_THROUGH, packetBuffer, outputBuffer, out _))
         {
             return null;
         }
@@ -544,12 +542,12 @@ public sealed class AtaSmartReader
     /// </summary>
     private static byte[]? SendDfp(SafeFileHandle handle, AtaTaskFile task, bool dataIn)
     {
-        int drdLength = dataIn ? SectorSize : 0;
+        int dataLength = dataIn ? SectorSize : 0;
 
         // Example: a SMART read needs 32 + 512 = 544 input bytes, and ENABLE needs 32. Bytes after
         // the seven registers stay zero.
-        byte[] inputBuffer = new byte[DfpHeaderSize + drdLength];
-        BinaryPrimitives.WriteUInt32LittleEndian(inputBuffer.AsSpan(0, 4), (uint)drdLength);  // cBufferSize
+        byte[] inputBuffer = new byte[DfpHeaderSize + dataLength];
+        BinaryPrimitives.WriteUInt32LittleEndian(inputBuffer.AsSpan(0, 4), (uint)dataLength);  // cBufferSize
         inputBuffer[4] = task.Feature;           // IDEREGS : Features
         inputBuffer[5] = task.SectorCount;       //           SectorCount
         inputBuffer[6] = task.SectorNumber;      //           SectorNumber
@@ -560,7 +558,7 @@ public sealed class AtaSmartReader
 
         // SENDCMDOUTPARAMS is a 16-byte header (cBufferSize, DRIVERSTATUS{bDriverError,
         // bIDEStatus, bReserved[2], dwReserved[2]}) followed by the drive data.
-        byte[] outputBuffer = new byte[DfpOutputHeaderSize + drdLength];
+        byte[] outputBuffer = new byte[DfpOutputHeaderSize + dataLength];
         // The code is picked by direction only: data-in commands use 0x7C088, and non-data
         // commands use 0x7C084.
         uint ioctlCode = dataIn ? 0x7C088u : 0x7C084u;
@@ -577,7 +575,7 @@ public sealed class AtaSmartReader
 
         // Example: for a 512-byte read the output is 16 + 512 = 528 bytes, and the drive data is
         // bytes 16..528.
-        return dataIn ? outputBuffer[DfpOutputHeaderSize..(DfpOutputHeaderSize + drdLength)] : [];
+        return dataIn ? outputBuffer[DfpOutputHeaderSize..(DfpOutputHeaderSize + dataLength)] : [];
     }
 
     /// <summary>

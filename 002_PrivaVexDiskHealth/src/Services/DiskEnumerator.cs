@@ -39,7 +39,7 @@ public sealed class DiskEnumerator
             string devicePath = DevicePath(number);
             using SafeFileHandle? handle = NativeMethods.OpenDevice(
                 devicePath,
-                0x80u, // FILE_READ_ATTRIBUTES
+                (uint)FILE_ACCESS.FILE_READ_ATTRIBUTES,
                 IoctlCodes.FILE_SHARE_READ | IoctlCodes.FILE_SHARE_WRITE);
             if (handle is null)
             {
@@ -76,7 +76,7 @@ public sealed class DiskEnumerator
 
         using SafeFileHandle? handle = NativeMethods.OpenDevice(
             devicePath,
-            0x80u, // FILE_READ_ATTRIBUTES
+            (uint)FILE_ACCESS.FILE_READ_ATTRIBUTES,
             IoctlCodes.FILE_SHARE_READ | IoctlCodes.FILE_SHARE_WRITE);
         if (handle is null)
         {

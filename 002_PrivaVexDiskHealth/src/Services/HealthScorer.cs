@@ -253,13 +253,13 @@ public static class HealthScorer
         var status = Band(final);
 
         // The configured thresholds can only lower a healthy status to caution.
-        var coupled = new List<string>();
+        var thresholdReasons = new List<string>();
         // Only a Good status is checked. Caution and Critical are never changed, and the threshold
         // reasons are added only when they lower the status.
-        if (status is HealthStatus.Good && MeetsCdiCautionRule(input, thresholds, solidState, lifespan, coupled))
+        if (status is HealthStatus.Good && MeetsCdiCautionRule(input, thresholds, solidState, lifespan, thresholdReasons))
         {
             status = HealthStatus.Caution;
-            reasons.AddRange(coupled);
+            reasons.AddRange(thresholdReasons);
         }
 
         return new HealthAssessment(final, status, lifespan, lifespanBasis, reasons);
@@ -510,11 +510,11 @@ public static class HealthScorer
 
                 // Skips IDs with no configured limit, negative raws and raws at or above the
                 // unreported sentinel. Each duplicate attribute that matches adds its own reason.
-                if (limit is not { } limit0 || attribute.Raw < 0 || attribute.Raw >= UnimplementedRawSentinel || attribute.Raw < limit0)
+                if (limit is not { } configuredLimit || attribute.Raw < 0 || attribute.Raw >= UnimplementedRawSentinel || attribute.Raw < configuredLimit)
                     continue;
 
                 matched = true;
-                reasons.Add($"{attribute.Name} raw value {attribute.Raw.ToString(CultureInfo.InvariantCulture)} is at or above the caution threshold ({limit0.ToString(CultureInfo.InvariantCulture)}).");
+                reasons.Add($"{attribute.Name} raw value {attribute.Raw.ToString(CultureInfo.InvariantCulture)} is at or above the caution threshold ({configuredLimit.ToString(CultureInfo.InvariantCulture)}).");
             }
 
             return matched;

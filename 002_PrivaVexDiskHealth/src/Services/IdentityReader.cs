@@ -11,7 +11,7 @@ using Win32 = PrivaVex.Core.Native.NativeMethods;
 namespace PrivaVex.DiskHealth.Services;
 
 /// <summary>
-/// Layer 3 identity enrichment.
+/// Identity enrichment.
 /// <para>
 /// Primary: <c>IOCTL_STORAGE_QUERY_PROPERTY</c> / <c>StorageDeviceProperty</c>
 /// returns the device's own descriptor - Model, SerialNumber, FirmwareRevision

@@ -8,7 +8,7 @@ using PrivaVex.DiskHealth.Models;
 namespace PrivaVex.DiskHealth.Services;
 
 /// <summary>
-/// Layer 4 - SSD/HDD classification from
+/// SSD/HDD classification from
 /// <c>root\Microsoft\Windows\Storage MSFT_PhysicalDisk</c> (MediaType
 /// 0=Unspecified, 3=HDD, 4=SSD, 5=SCM). The <c>\\.\PhysicalDriveN</c>
 /// integer doubles as the WMI <c>DeviceId</c>.

@@ -12,7 +12,7 @@ using Win32 = PrivaVex.Core.Native.NativeMethods;
 namespace PrivaVex.DiskHealth.Services;
 
 /// <summary>
-/// Layer 6: reads the NVMe SMART / Health Information log (log page 0x02, 512
+/// Reads the NVMe SMART / Health Information log (log page 0x02, 512
 /// bytes) via <c>IOCTL_STORAGE_QUERY_PROPERTY</c> with
 /// <c>STORAGE_PROTOCOL_COMMAND</c>.
 /// <list type="bullet">
@@ -222,14 +222,14 @@ public sealed class NvmeSmartReader
 
         // With offset 48 the driver must return at least 560 bytes. Within the 4144-byte buffer
         // the offset can be at most 3632.
-        if (logOffset + 512 > returned || logOffset + 512 > output.Length)
+        if (logOffset + NvmeSmartParser.LogPageSize > returned || logOffset + NvmeSmartParser.LogPageSize > output.Length)
         {
             win32Error = logOffset;
             return false;
         }
 
         // Only surface bytes that were actually returned.
-        log = output[logOffset..(logOffset + 512)];
+        log = output[logOffset..(logOffset + NvmeSmartParser.LogPageSize)];
         return true;
     }
 

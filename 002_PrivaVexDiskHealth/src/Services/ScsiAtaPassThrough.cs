@@ -9,7 +9,7 @@ using Win32 = PrivaVex.Core.Native.NativeMethods;
 namespace PrivaVex.DiskHealth.Services;
 
 /// <summary>
-/// Layer 5c - SATA behind SAT-compliant USB bridges, via
+/// SATA behind SAT-compliant USB bridges, via
 /// <c>IOCTL_SCSI_PASS_THROUGH_DIRECT</c>.
 /// <para>
 /// CDBs include 12-byte ATA PASS-THROUGH (0xA1) and 16-byte ATA PASS-THROUGH
@@ -132,7 +132,7 @@ public static class ScsiAtaPassThrough
         // Port 0 gives 0x0D << 1 = 0x1A, port 1 gives 0x0E << 1 = 0x1C.
         cdb[1] = (byte)(protocol << 1); // multiple count = 0
         cdb[2] = 0x0E; // byte block + transfer direction (from device)
-        if (task.Command == 0xEC)
+        if (task.Command == AtaTaskFile.CommandIdentify)
         {
             cdb[4] = 0x01; // SectorCount = 1 (IDENTIFY DEVICE, 512 bytes)
         }
@@ -154,13 +154,13 @@ public static class ScsiAtaPassThrough
     // uses the SMART template. For SMART (0xB0) the feature byte is patched in.
     private static byte[] BuildVendorCdb(SatBridgeFamily family, AtaTaskFile task)
     {
-        (byte[] cdb, int commandOffset, int driveHeadOffset) = task.Command == 0xEC
+        (byte[] cdb, int commandOffset, int driveHeadOffset) = task.Command == AtaTaskFile.CommandIdentify
             ? IdentifyTemplate(family)
             : SmartTemplate(family);
 
         // Identify templates carry command offset -1. Only 0xB0 writes at the command offset, and
         // 0xEC never reaches this branch.
-        if (task.Command == 0xB0)
+        if (task.Command == AtaTaskFile.CommandSmart)
         {
             cdb[commandOffset] = task.Feature;
         }
@@ -213,14 +213,14 @@ public static class ScsiAtaPassThrough
 
     // Sends the family's attempt CDBs, trying both device targets (0xA0, 0xB0)
     // in the drive/head byte; the first answer wins.
-    public static byte[]? SendViaBridge(SafeFileHandle handle, AtaTaskFile task, SatBridgeFamily order, bool dataIn = true)
+    public static byte[]? SendViaBridge(SafeFileHandle handle, AtaTaskFile task, SatBridgeFamily family, bool dataIn = true)
     {
         // Targets form the outer loop, so every CDB form is tried with 0xA0 before any with 0xB0.
         // Unknown makes up to four sends; other families make up to two.
         foreach (byte target in DeviceTargets)
         {
             AtaTaskFile targeted = task with { DriveHead = target };
-            IReadOnlyList<byte[]> attempts = BuildAttemptCdbs(targeted, dataIn, order);
+            IReadOnlyList<byte[]> attempts = BuildAttemptCdbs(targeted, dataIn, family);
             foreach (byte[] cdb in attempts)
             {
                 byte[]? result = SendOnce(handle, targeted, dataIn, cdb);
@@ -307,5 +307,5 @@ public static class ScsiAtaPassThrough
     }
 
     // Device targets tried in the drive/head byte (0xA0 and 0xB0).
-    private static readonly byte[] DeviceTargets = { 0xA0, 0xB0 };
+    private static readonly byte[] DeviceTargets = { AtaTaskFile.DriveHeadMaster, AtaTaskFile.DriveHeadSlave };
 }

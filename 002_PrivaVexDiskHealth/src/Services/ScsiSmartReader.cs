@@ -56,13 +56,13 @@ public sealed class ScsiSmartReader
 
     private static double? ReadLogPageTemperature(SafeFileHandle handle)
     {
-        var page = SendLogSense(handle, 0x0D);
+        var page = SendLogSense(handle, ScsiLogSenseParser.TemperaturePage);
         return page is null ? null : ScsiLogSenseParser.ParseTemperatureCelsius(page);
     }
 
     private static (byte? AdditionalSenseCode, byte? AdditionalSenseCodeQualifier)? ReadInformationalExceptions(SafeFileHandle handle)
     {
-        var page = SendLogSense(handle, 0x2F);
+        var page = SendLogSense(handle, ScsiLogSenseParser.InformationalExceptionsPage);
         if (page is null)
         {
             return null;
@@ -75,7 +75,7 @@ public sealed class ScsiSmartReader
 
     private static IReadOnlyList<SmartAttribute> ReadMiniportSmartAttributes(SafeFileHandle handle)
     {
-        var data = SendMiniportSmart(handle, 0xD0);
+        var data = SendMiniportSmart(handle, AtaSmartCommand.ReadData);
         return data is not null && data.Length >= MiniportDataSize
             ? AtaSmartParser.ParseAttributes(data, null)
             : Array.Empty<SmartAttribute>();
@@ -104,7 +104,7 @@ public sealed class ScsiSmartReader
 
         try
         {
-            var swpt = new SCSI_PASS_THROUGH_DIRECT
+            var request = new SCSI_PASS_THROUGH_DIRECT
             {
                 Length = (ushort)headerSize,
                 CdbLength = (byte)cdb.Length,
@@ -118,9 +118,9 @@ public sealed class ScsiSmartReader
             };
             // The Cdb array is fixed at 16 bytes; CdbLength limits it to the 10 bytes of LOG
             // SENSE.
-            Array.Copy(cdb, swpt.Cdb, cdb.Length);
+            Array.Copy(cdb, request.Cdb, cdb.Length);
 
-            Marshal.StructureToPtr(swpt, bufferHandle.AddrOfPinnedObject(), false);
+            Marshal.StructureToPtr(request, bufferHandle.AddrOfPinnedObject(), false);
             if (!NativeMethods.TryDeviceIoControlInPlace(handle, NativeConstants.IOCTL_SCSI_PASS_THROUGH_DIRECT, buffer, out _))
             {
                 return null;
@@ -184,10 +184,10 @@ public sealed class ScsiSmartReader
         buffer[4] = feature;
         buffer[5] = 0x01;
         buffer[6] = 0x01;
-        buffer[7] = 0x4F;
-        buffer[8] = 0xC2;
-        buffer[9] = 0xA0;
-        buffer[10] = 0xB0;
+        buffer[7] = AtaTaskFile.SmartCylinderLow;
+        buffer[8] = AtaTaskFile.SmartCylinderHigh;
+        buffer[9] = AtaTaskFile.DriveHeadMaster;
+        buffer[10] = AtaTaskFile.CommandSmart;
         buffer[11] = 0x00;
         buffer[12] = 0x00;
     }

@@ -194,7 +194,7 @@ public sealed class SmartService
 
         // NVMe data implies solid state. Otherwise the ATA flag is used, and it stays null when
         // neither protocol answered.
-        var isSsdKnown = nvmeData is not null ? true : ataData?.IsSolidState;
+        var smartSolidState = nvmeData is not null ? true : ataData?.IsSolidState;
 
         // Rotational speed comes only from ATA data, and only when there is no NVMe data.
         var rpm = nvmeData is null ? ataData?.Rpm : null;
@@ -222,14 +222,14 @@ public sealed class SmartService
             temperature = scsiTemp;
             temperatureSource = "SCSI LOG SENSE";
         }
-        else if (nvme?.FallbackTemperatureCelsius is { } nvmeWrapperTemp)
+        else if (nvme?.FallbackTemperatureCelsius is { } nvmeFallbackTemp)
         {
-            temperature = nvmeWrapperTemp;
+            temperature = nvmeFallbackTemp;
             temperatureSource = "StorageDeviceTemperatureProperty";
         }
-        else if (ata?.FallbackTemperatureCelsius is { } wrapperTemp)
+        else if (ata?.FallbackTemperatureCelsius is { } ataFallbackTemp)
         {
-            temperature = wrapperTemp;
+            temperature = ataFallbackTemp;
             temperatureSource = "StorageDeviceTemperatureProperty";
         }
         else if (wmiTemperatures.TryGetValue(disk.DiskNumber, out var wmiTemp))
@@ -238,11 +238,11 @@ public sealed class SmartService
             temperatureSource = "MSFT_StorageReliabilityCounter (WMI)";
         }
 
-        var media = ResolveMedia(classifiedMedia, isSsdKnown, rpm, identity.BusType);
+        var media = ResolveMedia(classifiedMedia, smartSolidState, rpm, identity.BusType);
 
         // A SMART-derived solid-state answer takes precedence. The resolved media type is used
         // only when SMART gave none.
-        var effectiveSsd = isSsdKnown ?? media switch
+        var effectiveSsd = smartSolidState ?? media switch
         {
             DiskMediaType.Ssd => true,
             DiskMediaType.Hdd => false,

@@ -1,4 +1,5 @@
 using System.Linq;
+using PrivaVex.BootRepair.Parsing;
 
 namespace PrivaVex.BootRepair.Models;
 
@@ -18,7 +19,7 @@ public sealed class DiskInfo
     /// <summary>
     /// 512 unless the disk reports otherwise.
     /// </summary>
-    public uint BytesPerSector { get; init; } = 512;
+    public uint BytesPerSector { get; init; } = MbrParser.SectorSize;
 
     /// <summary>"GPT", "MBR", or "Unknown" as reported by diskpart.</summary>
     public string PartitionStyle { get; init; } = "Unknown";
@@ -98,7 +99,7 @@ public sealed class MbrPartitionEntry
     /// <summary>
     /// Only exactly 0x80 counts; other non-zero flags are not treated as active.
     /// </summary>
-    public bool IsActive => BootIndicator == 0x80;
+    public bool IsActive => BootIndicator == MbrParser.ActiveBootIndicator;
 
     /// <summary>
     /// Computed in long, so the largest 32-bit count cannot overflow; 2097152 sectors give 1 GiB.

@@ -56,9 +56,9 @@ public sealed class PhysicalDiskReader : IDiskSectorReader
             return null;
         }
 
-        long sector = GetBytesPerSector(diskNumber);
-        long start = offset - offset % sector;
-        long end = (offset + length + sector - 1) / sector * sector;
+        long sectorSize = GetBytesPerSector(diskNumber);
+        long start = offset - offset % sectorSize;
+        long end = (offset + length + sectorSize - 1) / sectorSize * sectorSize;
         if (end - start > int.MaxValue)
         {
             return null;

@@ -322,14 +322,14 @@ public sealed class BootRepairViewModel : ViewModelBase, IActivatable, IDisposab
             var options = new RepairOptions { AllowDestructiveGptRewrite = allowDestructive };
             // Steps stream to the log through AppendLog and are logged again below with their
             // outcome.
-            var report2 = await _repair.RepairAsync(report, options, AppendLog, cts.Token).ConfigureAwait(true);
-            foreach (var step in report2.Steps)
+            var repairReport = await _repair.RepairAsync(report, options, AppendLog, cts.Token).ConfigureAwait(true);
+            foreach (var step in repairReport.Steps)
             {
                 // A skipped step is shown as "skip" whatever its Success value.
                 var outcome = step.Skipped ? "skip" : (step.Success ? "ok" : "fail");
                 AppendLog("[" + outcome + "] " + step.Title + " — " + step.Detail);
             }
-            StatusText = report2.AllSucceeded ? "Repair finished. Re-running detection…" : "Repair finished with errors. Re-running detection…";
+            StatusText = repairReport.AllSucceeded ? "Repair finished. Re-running detection…" : "Repair finished with errors. Re-running detection…";
         }
         catch (OperationCanceledException)
         {
