@@ -667,10 +667,10 @@ public sealed class SettingsViewModel : ViewModelBase, IActivatable
             // baseline taken at load or at the last save. If only the seconds field changed,
             // milliseconds are derived from it; otherwise the milliseconds value wins, including
             // when both changed.
-            bool milliseconds = !string.Equals(
+            bool millisecondsEdited = !string.Equals(
                 PollIntervalMs.Trim(), _loadedPollIntervalMs, StringComparison.Ordinal);
             if (!string.Equals(PollIntervalSeconds.Trim(), _loadedPollIntervalSeconds, StringComparison.Ordinal)
-                && !milliseconds)
+                && !millisecondsEdited)
             {
                 // Example: 3 seconds becomes 3000 ms. The seconds range of 1 to 3600 keeps the
                 // product between 1000 and 3,600,000, so both clamps leave it unchanged. The

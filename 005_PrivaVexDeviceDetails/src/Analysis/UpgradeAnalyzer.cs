@@ -273,9 +273,9 @@ public static class UpgradeAnalyzer
             {
                 parts.Add($"{Fmt(pct)}% full ({Gb(used)}/{Gb(cap)} GB)");
             }
-            else if (drive.UsedPercent is double pct2)
+            else if (drive.UsedPercent is double percentOnly)
             {
-                parts.Add($"{Fmt(pct2)}% full");
+                parts.Add($"{Fmt(percentOnly)}% full");
             }
             else
             {

@@ -45,14 +45,14 @@ public sealed class CpuCollector
 
             var info = new CpuInfo
             {
-                Name = FirstNonEmpty(row?.Name),
+                Name = NullIfBlank(row?.Name),
                 Cores = row?.Cores,
                 Threads = row?.Threads,
                 BaseClockMhz = row?.MaxClockMhz,
                 CurrentClockMhz = row?.CurrentClockMhz,
                 UtilizationPercent = utilization,
                 UtilizationSource = source,
-                SocketDesignation = FirstNonEmpty(row?.SocketDesignation),
+                SocketDesignation = NullIfBlank(row?.SocketDesignation),
                 MaxSupportedRamBytes = maxSupportedRam,
                 CollectedAt = collectedAt,
             };
@@ -102,15 +102,14 @@ public sealed class CpuCollector
     private long? ResolveMaxSupportedRam()
     {
         // Reported in kB: 33,554,432 kB × 1024 = 34,359,738,368 bytes (32 GB).
-        var maxCapacityEx = _wmi.MemoryArrayMaxCapacityKb;
-        if (maxCapacityEx is > 0)
-            return maxCapacityEx.Value * 1024L;
+        var wmiMaxCapacityKb = _wmi.MemoryArrayMaxCapacityKb;
+        if (wmiMaxCapacityKb is > 0)
+            return wmiMaxCapacityKb.Value * 1024L;
 
-        var smbiosArray = _smbios?.MemoryArray;
         // SMBIOS is consulted only when WMI gave no positive value, and only if it marks its
         // capacity as known and reports a positive value.
-        if (smbiosArray is { IsMaxCapacityKnown: true, MaxCapacityKb: > 0 } vendor)
-            return vendor.MaxCapacityKb * 1024L;
+        if (_smbios?.MemoryArray is { IsMaxCapacityKnown: true, MaxCapacityKb: > 0 } smbiosArray)
+            return smbiosArray.MaxCapacityKb * 1024L;
 
         return null;
     }
@@ -118,5 +117,5 @@ public sealed class CpuCollector
     /// <summary>
     /// Whitespace-only text becomes null so it does not count as a reported value.
     /// </summary>
-    private static string? FirstNonEmpty(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+    private static string? NullIfBlank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 }

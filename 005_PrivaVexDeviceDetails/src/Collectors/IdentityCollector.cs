@@ -49,11 +49,9 @@ namespace PrivaVex.DeviceDetails.Collectors
 
                 // A record with every field null is replaced by an Unavailable result with a
                 // reason. A single value is enough to keep the record.
-                var sparse = details.HasAnyValue
+                return details.HasAnyValue
                     ? details
                     : DeviceIdentityInfo.Unavailable("No identity source (WMI or SMBIOS) reported any value.", now);
-
-                return sparse;
             }
             catch (Exception ex)
             {

@@ -48,8 +48,8 @@ public sealed class RamCollector
             (int? slotTotal, int? slotFree, bool inconsistent) = ResolveSlots(modules.Count);
             long? platformMax = ResolvePlatformMax();
 
-            long? used = memory is not null ? (long)memory.Value.UsedBytes : null;
-            long? available = memory is not null ? (long)memory.Value.AvailableBytes : null;
+            long? used = memory is not null ? memory.Value.UsedBytes : null;
+            long? available = memory is not null ? memory.Value.AvailableBytes : null;
             double? usedPercent = memory?.UsedPercent;
 
             if (usedPercent is null && used is not null && total is > 0)
@@ -59,7 +59,7 @@ public sealed class RamCollector
 
             var info = new Models.RamInfo
             {
-                TotalBytes = (long?)total,
+                TotalBytes = total,
                 AvailableBytes = available,
                 UsedBytes = used,
                 UsedPercent = usedPercent,
@@ -97,8 +97,8 @@ public sealed class RamCollector
                 SpeedMts = item.SpeedMts,
                 ConfiguredSpeedMts = item.ConfiguredSpeedMts,
                 FormFactor = MemoryFormFactorParser.FromWmi(item.FormFactor ?? 0),
-                PartNumber = FirstNonEmpty(item.PartNumber),
-                DeviceLocator = FirstNonEmpty(item.DeviceLocator),
+                PartNumber = NullIfBlank(item.PartNumber),
+                DeviceLocator = NullIfBlank(item.DeviceLocator),
                 IsEcc = item.DataWidth is { } width ? width == EccDataWidth : null
             });
         }
@@ -109,13 +109,13 @@ public sealed class RamCollector
         }
 
         // Fallback: SMBIOS Type 17 devices are used when WMI returns nothing.
-        IReadOnlyList<MemoryDevice>? smbios = _smbios?.MemoryDevices;
-        if (smbios is null)
+        IReadOnlyList<MemoryDevice>? smbiosDevices = _smbios?.MemoryDevices;
+        if (smbiosDevices is null)
         {
             return modules;
         }
 
-        foreach (MemoryDevice device in smbios)
+        foreach (MemoryDevice device in smbiosDevices)
         {
             // Entries with no size or size 0 are skipped so they are not counted as modules.
             if (device.SizeMb is not { } sizeMb || sizeMb <= 0)
@@ -129,8 +129,8 @@ public sealed class RamCollector
                 SpeedMts = device.SpeedMts is > 0 ? device.SpeedMts : null,
                 ConfiguredSpeedMts = device.ConfiguredSpeedMts is > 0 ? device.ConfiguredSpeedMts : null,
                 FormFactor = MemoryFormFactorParser.FromSmbios(device.FormFactor),
-                PartNumber = FirstNonEmpty(device.PartNumber),
-                DeviceLocator = FirstNonEmpty(device.DeviceLocator),
+                PartNumber = NullIfBlank(device.PartNumber),
+                DeviceLocator = NullIfBlank(device.DeviceLocator),
                 IsEcc = null
             });
         }
@@ -147,9 +147,9 @@ public sealed class RamCollector
         if (total is null or <= 0 && _smbios is { } smbios)
         {
             PhysicalMemoryArray? array = smbios.MemoryArray;
-            if (array is not null && array.IsMemoryDeviceCountKnown && array.MemoryDevices > 0)
+            if (array is not null && array.IsMemoryDeviceCountKnown && array.MemoryDeviceCount > 0)
             {
-                total = array.MemoryDevices;
+                total = array.MemoryDeviceCount;
             }
         }
 
@@ -199,6 +199,6 @@ public sealed class RamCollector
         return null;
     }
 
-    private static string? FirstNonEmpty(string? value) =>
+    private static string? NullIfBlank(string? value) =>
         string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 }

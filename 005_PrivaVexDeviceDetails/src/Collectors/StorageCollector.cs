@@ -107,7 +107,7 @@ public sealed class StorageCollector
         return new Models.StorageDriveInfo
         {
             DiskNumber = disk.DiskNumber,
-            Model = FirstNonEmpty(disk.Model),
+            Model = NullIfBlank(disk.Model),
             CapacityBytes = disk.CapacityBytes > 0 ? disk.CapacityBytes : null,
             UsedBytes = hasUsage ? used : null,
             AvailableBytes = hasUsage ? free : null,
@@ -148,8 +148,8 @@ public sealed class StorageCollector
         if (interfaces.TryGetValue(disk.DiskNumber, out string? wmiInterface) &&
             !string.IsNullOrWhiteSpace(wmiInterface))
         {
-            string tier = wmiInterface.Trim();
-            return family is null ? tier : family + " (" + tier + ")";
+            string interfaceType = wmiInterface.Trim();
+            return family is null ? interfaceType : family + " (" + interfaceType + ")";
         }
 
         return family;
@@ -172,12 +172,12 @@ public sealed class StorageCollector
         catch (Exception ex) when (ex is System.Management.ManagementException
             or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
         {
-            // The connection tier is a refinement; the bus type alone is still reported.
+            // The WMI interface type is a refinement; the bus type alone is still reported.
         }
 
         return map;
     }
 
-    private static string? FirstNonEmpty(string? value) =>
+    private static string? NullIfBlank(string? value) =>
         string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 }

@@ -116,15 +116,15 @@ public sealed class WmiSnapshot
 
         // Takes the first non-blank serial; with no rows, only blank rows, or a failed query, this
         // is null.
-        var bios = Query(CimV2,
-                         "SELECT SerialNumber FROM Win32_BIOS",
-                         item => ReadString(item, "SerialNumber"))
+        var biosSerialNumber = Query(CimV2,
+                                     "SELECT SerialNumber FROM Win32_BIOS",
+                                     item => ReadString(item, "SerialNumber"))
             .FirstOrDefault();
 
         // Same rule as the BIOS serial: the first non-blank asset tag, otherwise null.
-        var enclosure = Query(CimV2,
-                              "SELECT SMBIOSAssetTag FROM Win32_SystemEnclosure",
-                              item => ReadString(item, "SMBIOSAssetTag"))
+        var assetTag = Query(CimV2,
+                             "SELECT SMBIOSAssetTag FROM Win32_SystemEnclosure",
+                             item => ReadString(item, "SMBIOSAssetTag"))
             .FirstOrDefault();
 
         var os = Query(CimV2,
@@ -198,8 +198,8 @@ public sealed class WmiSnapshot
                    Manufacturer           = computerSystem?.Manufacturer,
                    Model                  = computerSystem?.Model,
                    TotalPhysicalMemoryBytes = computerSystem?.Total,
-                   BiosSerialNumber       = bios,
-                   AssetTag               = enclosure,
+                   BiosSerialNumber       = biosSerialNumber,
+                   AssetTag               = assetTag,
                    OsCaption              = os?.Caption,
                    OsVersion              = os?.Version,
                    OsBuildNumber          = os?.Build,

@@ -56,7 +56,7 @@ public static class MemoryFormFactorParser
         MemoryFormFactor.Rimm => "RIMM",
         MemoryFormFactor.Srimm => "SRIMM",
         MemoryFormFactor.FbDimm => "FB-DIMM",
-        MemoryFormFactor.Rowofchips => "Row of chips",
+        MemoryFormFactor.RowOfChips => "Row of chips",
         MemoryFormFactor.Die => "Die",
         MemoryFormFactor.Other => "Other",
         MemoryFormFactor.Unknown => "Unknown",

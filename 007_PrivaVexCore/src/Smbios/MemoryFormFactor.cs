@@ -18,7 +18,7 @@ public enum MemoryFormFactor : byte
     ProprietaryCard = 0x08,
     Dimm = 0x09,
     Tsop = 0x0A,
-    Rowofchips = 0x0B,
+    RowOfChips = 0x0B,
     Rimm = 0x0C,
     Sodimm = 0x0D,
     Srimm = 0x0E,

@@ -19,10 +19,10 @@ namespace PrivaVex.Core.Smbios
         /// <summary>
         /// Zero when the field is absent. Only FFFEh is reported as an unknown count.
         /// </summary>
-        public int MemoryDevices { get; init; }
+        public int MemoryDeviceCount { get; init; }
         public bool IsMemoryDeviceCountKnown
         {
-            get { return MemoryDevices != 0xFFFE; }
+            get { return MemoryDeviceCount != 0xFFFE; }
         }
         public byte MemoryErrorCorrection { get; init; }
     }

@@ -549,7 +549,7 @@ namespace PrivaVex.Core.Smbios
             return new PhysicalMemoryArray
             {
                 MaxCapacityKb = capacity,
-                MemoryDevices = ReadWord(raw, offset, length, 0x0D) ?? 0,
+                MemoryDeviceCount = ReadWord(raw, offset, length, 0x0D) ?? 0,
                 MemoryErrorCorrection = ReadByte(raw, offset, length, 0x06) ?? 0,
             };
         }

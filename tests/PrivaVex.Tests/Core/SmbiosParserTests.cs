@@ -41,7 +41,7 @@ public sealed class SmbiosParserTests
         Assert.Equal([("PCIEX16_1", true), ("M2_1", false)], info.Slots.Select(s => (s.SlotDesignation, s.IsFree)));
         Assert.Equal(SlotUsage.InUse, info.Slots[1].CurrentUsage);
         Assert.NotNull(info.MemoryArray);
-        Assert.Equal(4, info.MemoryArray.MemoryDevices);
+        Assert.Equal(4, info.MemoryArray.MemoryDeviceCount);
         Assert.True(info.MemoryArray.IsMemoryDeviceCountKnown);
         Assert.Equal(0x00800000u, info.MemoryArray.MaxCapacityKb);
         Assert.Equal([(8192, "DIMM A", "KF432"), (0, "DIMM B", "")],

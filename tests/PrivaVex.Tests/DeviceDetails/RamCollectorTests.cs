@@ -19,7 +19,7 @@ public sealed class RamCollectorTests
                 new MemoryDevice { SizeMb = 8192, DeviceLocator = " DIMM A ", PartNumber = "KF432", SpeedMts = 3200, ConfiguredSpeedMts = 2933, FormFactor = MemoryFormFactor.Sodimm },
                 new MemoryDevice { SizeMb = 0, DeviceLocator = "DIMM B", FormFactor = MemoryFormFactor.Sodimm },
             ],
-            MemoryArray = new PhysicalMemoryArray { MaxCapacityKb = 64 * 1024 * 1024, MemoryDevices = 2 },
+            MemoryArray = new PhysicalMemoryArray { MaxCapacityKb = 64 * 1024 * 1024, MemoryDeviceCount = 2 },
         };
 
         RamInfo ram = new RamCollector(new WmiSnapshot(), smbios).Collect();
@@ -46,7 +46,7 @@ public sealed class RamCollectorTests
         var smbios = new SmbiosInfo
         {
             MemoryDevices = [new MemoryDevice { SizeMb = 16384 }],
-            MemoryArray = new PhysicalMemoryArray { MaxCapacityKb = 0x80000000u, MemoryDevices = 1 },
+            MemoryArray = new PhysicalMemoryArray { MaxCapacityKb = 0x80000000u, MemoryDeviceCount = 1 },
         };
 
         RamInfo ram = new RamCollector(wmi, smbios).Collect();
