@@ -37,7 +37,7 @@ public sealed partial class DiskLayoutReader
             string guidRoot = name.ToString();
             string devicePath = guidRoot.TrimEnd('\\');
             using SafeFileHandle? handle = NativeMethods.OpenDevice(
-                devicePath, 0x80u /* FILE_READ_ATTRIBUTES */, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
+                devicePath, (uint)FILE_ACCESS.FILE_READ_ATTRIBUTES, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
             if (handle is null
                 || !NativeMethods.TryDeviceIoControl(handle, IoControlCodes.GetDeviceNumber, out STORAGE_DEVICE_NUMBER number)
                 || number.DeviceType != FileDeviceDisk)

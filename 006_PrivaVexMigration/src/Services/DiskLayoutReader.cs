@@ -92,7 +92,7 @@ public sealed partial class DiskLayoutReader
 
         string path = DevicePath(diskNumber);
         using SafeFileHandle? handle = NativeMethods.OpenDevice(
-            path, 0x80u /* FILE_READ_ATTRIBUTES */, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
+            path, (uint)FILE_ACCESS.FILE_READ_ATTRIBUTES, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
         return handle is null
             ? null
             : BuildLayout(handle, path, diskNumber, ReadAllVolumes(), TryGetSystemDiskNumber() == diskNumber);
@@ -118,7 +118,7 @@ public sealed partial class DiskLayoutReader
         ArgumentException.ThrowIfNullOrWhiteSpace(devicePath);
 
         using SafeFileHandle? handle = NativeMethods.OpenDevice(
-            devicePath, 0x80u /* FILE_READ_ATTRIBUTES */, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
+            devicePath, (uint)FILE_ACCESS.FILE_READ_ATTRIBUTES, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
         if (handle is null) return null;
 
         // -1 stands for an unknown disk number.
@@ -145,7 +145,7 @@ public sealed partial class DiskLayoutReader
         {
             string path = DevicePath(diskNumber);
             using SafeFileHandle? handle = NativeMethods.OpenDevice(
-                path, 0x80u /* FILE_READ_ATTRIBUTES */,
+                path, (uint)FILE_ACCESS.FILE_READ_ATTRIBUTES,
                 NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
             // Probing stops at the first index that cannot be opened. A drive after a gap in the
             // numbering is therefore never reached.
@@ -200,8 +200,8 @@ public sealed partial class DiskLayoutReader
                 if (typeGuid == PartitionTypes.BasicData) return PartitionKind.Data;
                 return PartitionKind.Unknown;
             case PartitionStyle.Mbr:
-                if (typeByte == 0xEF) return PartitionKind.Esp; // EFI system partition
-                if (typeByte == 0x27) return PartitionKind.Recovery; // Windows recovery
+                if (typeByte == PartitionTypes.MbrEsp) return PartitionKind.Esp; // EFI system partition
+                if (typeByte == PartitionTypes.MbrRecovery) return PartitionKind.Recovery; // Windows recovery
                 // Extended bytes are tested before the data list, so an extended container is
                 // never reported as Data.
                 if (PartitionTypes.IsMbrExtended(typeByte)) return PartitionKind.Extended;
@@ -265,7 +265,7 @@ public sealed partial class DiskLayoutReader
         if (string.IsNullOrWhiteSpace(devicePath)) return null;
 
         using SafeFileHandle? handle = NativeMethods.OpenDevice(
-            devicePath, 0x80u /* FILE_READ_ATTRIBUTES */,
+            devicePath, (uint)FILE_ACCESS.FILE_READ_ATTRIBUTES,
             NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
         return handle is null ? null : TryGetDiskNumber(handle);
     }
@@ -327,13 +327,13 @@ public sealed partial class DiskLayoutReader
             case 0x01: // FAT12
             case 0x04: // FAT16 < 32 MB
             case 0x06: // FAT16
-            case 0x07: // NTFS / exFAT
+            case PartitionTypes.MbrNtfs: // NTFS / exFAT
             case 0x0B: // FAT32 CHS
             case 0x0C: // FAT32 LBA
             case 0x0E: // FAT16 LBA
             // Type 0x42 counts as Data here. Dynamic disk detection is done separately when the
             // layout is built.
-            case 0x42: // Windows LDM
+            case PartitionTypes.MbrDynamic: // Windows LDM
             case 0xAF: // HFS+
                 return true;
             default:
@@ -650,10 +650,10 @@ public sealed partial class DiskLayoutReader
     /// <returns>The system disk number; <c>null</c> if it cannot be determined.</returns>
     private static int? TryGetSystemDiskNumber()
     {
-        string systemDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-        if (string.IsNullOrEmpty(systemDirectory)) return null;
+        string windowsDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        if (string.IsNullOrEmpty(windowsDirectory)) return null;
 
-        string? root = Path.GetPathRoot(systemDirectory);
+        string? root = Path.GetPathRoot(windowsDirectory);
         if (string.IsNullOrEmpty(root)) return null;
 
         // The same trimming applies here: a root like "C:\" becomes "C:", which forms the volume

@@ -194,7 +194,7 @@ public static class DiskMediaTypeResolver
     private static DiskMediaKind TryResolveFromBusType(int diskNumber)
     {
         using SafeFileHandle handle = NativeMethods.OpenDevice(
-            DiskLayoutReader.DevicePath(diskNumber), NativeMethods.GENERIC_READ, 3);
+            DiskLayoutReader.DevicePath(diskNumber), NativeMethods.GENERIC_READ, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE);
 
         if (handle == null)
         {

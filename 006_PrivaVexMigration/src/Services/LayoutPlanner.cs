@@ -411,7 +411,7 @@ public static class LayoutPlanner
         // by GUID.
         return partition.Style != PartitionStyle.Mbr
             ? partition.TypeGuid == PartitionTypes.BasicData
-            : partition.TypeByte == 0x07;
+            : partition.TypeByte == PartitionTypes.MbrNtfs;
     }
 
     /// <summary>

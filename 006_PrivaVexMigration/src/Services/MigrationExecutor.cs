@@ -224,8 +224,8 @@ public sealed class MigrationExecutor
             PlannedPartition growTarget = options.Plan.GrowPartition
                 ?? throw new InvalidOperationException("The plan has no grow partition.");
             string assignScript = DiskpartScriptBuilder.BuildAssignLetterScript(options.Plan, systemTempLetter);
-            ProcessResult extendResult = await RunDiskpartAsync(assignScript, ct).ConfigureAwait(false);
-            if (extendResult.ExitCode != 0)
+            ProcessResult assignResult = await RunDiskpartAsync(assignScript, ct).ConfigureAwait(false);
+            if (assignResult.ExitCode != 0)
             {
                 string assignFailure =
                     $"The cloned Windows volume could not be mounted on {systemTempLetter}:.";

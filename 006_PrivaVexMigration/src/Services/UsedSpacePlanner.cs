@@ -103,7 +103,7 @@ public static class UsedSpacePlanner
         // A negative size counts as 0, which produces a full-copy plan with one zero-length range.
         long total = Math.Max(0, partitionSizeBytes);
         // A non-positive chunk size falls back to 1 MiB.
-        long chunk = chunkSizeBytes > 0 ? chunkSizeBytes : DefaultAlignmentBytes;
+        long chunk = chunkSizeBytes > 0 ? chunkSizeBytes : DefaultChunkSizeBytes;
 
         if (total == 0 || clusterSizeBytes <= 0 || allocatedClusters is null || allocatedClusters.Count == 0)
         {

@@ -135,10 +135,10 @@ public static class VolumeBitmapReader
         long runStart = -1;
         for (long cluster = 0; cluster < totalClusters; cluster++)
         {
-            var bit = (int)(cluster >> 3);
+            var byteIndex = (int)(cluster >> 3);
             // NTFS bitmaps are LSB-first: cluster zero is the least-significant
             // bit of the first byte returned by VOLUME_BITMAP_BUFFER.
-            var allocated = (bitmap[bit] & (1 << (int)(cluster & 7))) != 0;
+            var allocated = (bitmap[byteIndex] & (1 << (int)(cluster & 7))) != 0;
             if (allocated)
             {
                 if (runStart < 0) runStart = cluster;

@@ -1050,7 +1050,7 @@ public sealed class MigrationViewModel : ViewModelBase, IActivatable, IDisposabl
         MigrationPlan plan;
         try
         {
-            plan = LayoutPlanner.Plan(source, target, 1048576L, _cloneMode);
+            plan = LayoutPlanner.Plan(source, target, LayoutPlanner.DefaultAlignmentBytes, _cloneMode);
         }
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
         {

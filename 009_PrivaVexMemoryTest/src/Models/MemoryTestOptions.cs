@@ -25,15 +25,13 @@ public sealed record MemoryTestOptions
     {
         int requestedThreads = ThreadCount <= 0 ? Environment.ProcessorCount : ThreadCount;
 
-        MemoryTestOptions normalized = this with
+        return this with
         {
             Passes = Math.Max(1, Passes),
             ThreadCount = Math.Clamp(requestedThreads, 1, MaxThreads),
             Patterns = Patterns is { Count: > 0 } ? Patterns : PatternNames.All,
             BufferSizeBytes = Math.Max(0, BufferSizeBytes),
         };
-
-        return normalized;
     }
 
     public static MemoryTestOptions FromConfig(RamOptions? ram, long availablePhysicalBytes)

@@ -77,7 +77,7 @@ public sealed class MemoryAllocator : IMemoryAllocator
                 long available = _memoryInfo.AvailablePhysicalBytes;
                 // A reading of 0 means the probe failed, so an unknown reading never stops
                 // allocation.
-                if (available > 0 && available < 128L * 1024 * 1024)
+                if (available > 0 && available < BufferSizing.MinimumFreeBytes)
                 {
                     // The chunks already reserved go to the result, which then owns and frees
                     // them.

@@ -100,7 +100,7 @@ public sealed class MemoryTestEngine
         using (allocation)
         {
             // Fewer than 8 bytes cannot hold a single test word.
-            if (allocation.Buffers.Count == 0 || allocation.TotalBytes < 8)
+            if (allocation.Buffers.Count == 0 || allocation.TotalBytes < TestPatterns.WordSize)
             {
                 return Stopped(startedAt, clock, requested, options, allocation.AbortReason ?? "No memory could be reserved for the test.", cancelled: false);
             }
@@ -132,8 +132,8 @@ public sealed class MemoryTestEngine
 
         // The buffers are 8-byte multiples; whatever does not divide evenly among the
         // workers is covered by the last slice (in whole words).
-        long usableBytes = allocation.TotalBytes - (allocation.TotalBytes % 8);
-        long words = usableBytes / 8;
+        long usableBytes = allocation.TotalBytes - (allocation.TotalBytes % TestPatterns.WordSize);
+        long words = usableBytes / TestPatterns.WordSize;
         // Capping at the word count gives every worker at least one word: 24 bytes and 8 threads
         // give 3 workers of 8 bytes each.
         int workerCount = (int)Math.Clamp(options.ThreadCount, 1, Math.Max(1L, words));
@@ -305,7 +305,7 @@ public sealed class MemoryTestEngine
                         long length = Math.Min(ProgressChunkBytes, slice.Length - start);
                         // Fill and Verify must receive the same pass, iteration and seed, or every
                         // word would report a fault.
-                        TestPatterns.Fill(slice, start, length, pattern, pass, iteration, 0x9E3779B97F4A7C15UL);
+                        TestPatterns.Fill(slice, start, length, pattern, pass, iteration, TestPatterns.DefaultSeed);
                         TestPatterns.Verify(
                             slice,
                             start,
@@ -313,7 +313,7 @@ public sealed class MemoryTestEngine
                             pattern,
                             pass,
                             iteration,
-                            0x9E3779B97F4A7C15UL,
+                            TestPatterns.DefaultSeed,
                             error => state.RecordError(pass, error));
 
                         // A step counts as tested only after it has been verified.
@@ -352,7 +352,7 @@ public sealed class MemoryTestEngine
         long available = _memoryInfo.AvailablePhysicalBytes;
         // A reading of 0 is probe failure, not empty memory. The floor is the same 128 MB the
         // allocator uses.
-        return available > 0 && available < 128L * 1024 * 1024;
+        return available > 0 && available < BufferSizing.MinimumFreeBytes;
     }
 
     /// <summary>
@@ -390,7 +390,7 @@ public sealed class MemoryTestEngine
         // Each slice stays word-aligned and the last one takes the rest: 1000 bytes over 3 threads
         // gives 328, 328 and 344.
         long baseSlice = usableBytes / threadCount;
-        baseSlice -= baseSlice % 8;
+        baseSlice -= baseSlice % TestPatterns.WordSize;
         long remainder = usableBytes - (baseSlice * threadCount);
         long offset = 0;
         for (int i = 0; i < threadCount; i++)

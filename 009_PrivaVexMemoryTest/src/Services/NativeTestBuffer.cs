@@ -115,7 +115,7 @@ internal sealed class NativeTestBuffer : ITestBuffer, IDisposable
         }
 
         // A whole 8-byte word must fit: with Length 16, valid offsets run from 0 to 8.
-        if (offset < 0 || offset > Length - 8)
+        if (offset < 0 || offset > Length - TestPatterns.WordSize)
         {
             throw new ArgumentOutOfRangeException(nameof(offset));
         }

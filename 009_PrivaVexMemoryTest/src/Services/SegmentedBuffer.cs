@@ -68,7 +68,7 @@ internal sealed class SegmentedBuffer : ITestBuffer
     {
         // Only the word's first byte is looked up. Segment lengths and slice starts are multiples
         // of 8, so an aligned word never crosses a segment.
-        if (offset < 0 || offset > Length - 8)
+        if (offset < 0 || offset > Length - TestPatterns.WordSize)
         {
             throw new ArgumentOutOfRangeException(nameof(offset));
         }

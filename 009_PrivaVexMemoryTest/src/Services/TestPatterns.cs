@@ -69,7 +69,7 @@ public static class TestPatterns
         ValidateRange(buffer, offset, length);
 
         long end = offset + length;
-        long diskBase = buffer.BaseOffset;
+        long bufferBase = buffer.BaseOffset;
 
         // ValidateRange guarantees whole words, so the last write never runs past end.
         for (long localOffset = offset; localOffset < end; localOffset += WordSize)
@@ -78,7 +78,7 @@ public static class TestPatterns
 
             // The offset includes BaseOffset, so offset-based patterns agree across buffers that
             // start at different bases.
-            buffer.Write(localOffset, ValueAt(pattern, address, diskBase + localOffset, pass, iteration, seed));
+            buffer.Write(localOffset, ValueAt(pattern, address, bufferBase + localOffset, pass, iteration, seed));
         }
     }
 
@@ -99,13 +99,13 @@ public static class TestPatterns
         ValidateRange(buffer, offset, length);
 
         long end = offset + length;
-        long diskBase = buffer.BaseOffset;
+        long bufferBase = buffer.BaseOffset;
         long errors = 0;
 
         for (long localOffset = offset; localOffset < end; localOffset += WordSize)
         {
             ulong address = buffer.AddressOf(localOffset);
-            ulong expected = ValueAt(pattern, address, diskBase + localOffset, pass, iteration, seed);
+            ulong expected = ValueAt(pattern, address, bufferBase + localOffset, pass, iteration, seed);
             ulong actual = buffer.Read(localOffset);
 
             if (actual == expected)
@@ -114,7 +114,7 @@ public static class TestPatterns
             }
 
             errors++;
-            onError?.Invoke(new MemoryTestError(diskBase + localOffset, address, pass, pattern, expected, actual));
+            onError?.Invoke(new MemoryTestError(bufferBase + localOffset, address, pass, pattern, expected, actual));
         }
 
         return errors;
