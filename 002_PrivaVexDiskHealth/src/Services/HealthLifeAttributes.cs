@@ -15,7 +15,7 @@ public static class HealthLifeAttributes
 {
     /// <summary>
     /// Order is the priority. The first ID present wins regardless of value, and 0xD1 sits below
-    /// the vendor-specific counters.
+    /// the vendor-specific counters; only 0xBB, also a rotational defect count, ranks lower.
     /// </summary>
     private static readonly byte[] PriorityOrderIds =
     {
@@ -24,11 +24,11 @@ public static class HealthLifeAttributes
         0xE6,
         0xC9,
         0xCA,
-        0xD1,
         0xB1,
         0xE9,
         0xAD,
         0xAB,
+        0xD1,
         0xBB,
     };
 

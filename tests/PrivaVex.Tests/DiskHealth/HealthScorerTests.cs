@@ -60,6 +60,10 @@ public sealed class HealthScorerTests
         HealthAssessment health = HealthScorer.Score(new DiskHealthInput(true, null, null, attributes, null, 500));
 
         Assert.Equal((HealthStatus.Good, (int?)97, (int?)97), (health.Status, health.Score, health.LifespanPercent));
+
+        // The generic 0xD1, even listed first, never outranks a vendor wear counter such as 0xB1.
+        SmartAttribute[] genericFirst = [new(0xD1, "Wear Leveling", 60, 60, 10, 0), new(0xB1, "Wear Range Delta", 97, 97, 10, 0)];
+        Assert.Equal(97, HealthScorer.Score(new DiskHealthInput(true, null, null, genericFirst, null, 500)).LifespanPercent);
     }
 
     [Fact]
