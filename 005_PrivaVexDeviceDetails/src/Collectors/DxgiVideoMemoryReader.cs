@@ -33,8 +33,8 @@ internal sealed record DxgiAdapterInfo(
 /// (<c>CreateDXGIFactory1</c> + <c>QueryVideoMemoryInfo</c>).
 /// </summary>
 /// <remarks>
-/// DXGI tracks the current residency of every dedicated and shared allocation per adapter,
-/// which gives the dedicated/shared split.
+/// DXGI's CurrentUsage counts this process's allocations alone, so the dedicated/shared usage
+/// across all processes comes from the GPU Adapter Memory counters, matched by adapter LUID.
 /// </remarks>
 internal static class DxgiVideoMemoryReader
 {
@@ -95,6 +95,9 @@ internal static class DxgiVideoMemoryReader
                 return adapters;
             }
 
+            var dedicatedUsage = PdhGpuUtilizationReader.TryRead("\\GPU Adapter Memory(*)\\Dedicated Usage")?.PerLuid;
+            var sharedUsage = PdhGpuUtilizationReader.TryRead("\\GPU Adapter Memory(*)\\Shared Usage")?.PerLuid;
+
             try
             {
                 for (uint index = 0; index < MaxAdapterEnumeration; index++)
@@ -134,7 +137,7 @@ internal static class DxgiVideoMemoryReader
 
                     try
                     {
-                        if (ReadAdapter(adapter) is { } info)
+                        if (ReadAdapter(adapter, dedicatedUsage, sharedUsage) is { } info)
                         {
                             adapters.Add(info);
                         }
@@ -168,7 +171,8 @@ internal static class DxgiVideoMemoryReader
         return adapters;
     }
 
-    private static DxgiAdapterInfo? ReadAdapter(DxgiInterop.IDXGIAdapter3 adapter)
+    private static DxgiAdapterInfo? ReadAdapter(
+        DxgiInterop.IDXGIAdapter3 adapter, IReadOnlyDictionary<long, double>? dedicatedUsage, IReadOnlyDictionary<long, double>? sharedUsage)
     {
         adapter.GetDesc1(out DxgiInterop.DXGI_ADAPTER_DESC1 desc);
 
@@ -176,21 +180,23 @@ internal static class DxgiVideoMemoryReader
         long? localUsage = null;
         long? nonLocalUsage = null;
 
-        // Each segment query is independent: a failed query leaves only its own fields null, and
-        // the adapter entry is still returned.
+        // Each reading is independent: a failed query or a missing counter leaves only its own
+        // field null, and the adapter entry is still returned.
         int hr = adapter.QueryVideoMemoryInfo(
             0u, DxgiInterop.DXGI_MEMORY_SEGMENT_GROUP.Local, out DxgiInterop.DXGI_QUERY_VIDEO_MEMORY_INFO localInfo);
         if (hr == 0)
         {
             budget = ClampToLong(localInfo.Budget);
-            localUsage = ClampToLong(localInfo.CurrentUsage);
         }
 
-        hr = adapter.QueryVideoMemoryInfo(
-            0u, DxgiInterop.DXGI_MEMORY_SEGMENT_GROUP.NonLocal, out DxgiInterop.DXGI_QUERY_VIDEO_MEMORY_INFO nonLocalInfo);
-        if (hr == 0)
+        if (dedicatedUsage?.TryGetValue(desc.AdapterLuid, out double dedicated) == true)
         {
-            nonLocalUsage = ClampToLong(nonLocalInfo.CurrentUsage);
+            localUsage = (long)dedicated;
+        }
+
+        if (sharedUsage?.TryGetValue(desc.AdapterLuid, out double shared) == true)
+        {
+            nonLocalUsage = (long)shared;
         }
 
         // A null description becomes an empty string, and the description is trimmed.

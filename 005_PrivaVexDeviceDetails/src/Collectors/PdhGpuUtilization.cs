@@ -1,6 +1,6 @@
 namespace PrivaVex.DeviceDetails.Collectors
 {
-    /// <summary>Percent per adapter LUID plus the un-attributed total.</summary>
+    /// <summary>Sum per adapter LUID (percent, or bytes for a memory counter) plus the un-attributed total.</summary>
     internal readonly record struct PdhGpuUtilization(
         IReadOnlyDictionary<long, double> PerLuid,
         double TotalPercent);

@@ -5,8 +5,8 @@ using PrivaVex.DeviceDetails.Parsing;
 namespace PrivaVex.DeviceDetails.Collectors;
 
 /// <summary>
-/// Samples GPU engine utilization through PDH. Any failing PDH status, or a pdh.dll that cannot be
-/// loaded or lacks an entry point, yields null instead of an exception.
+/// Samples GPU engine utilization, and the adapters' memory counters, through PDH. Any failing
+/// PDH status, or a pdh.dll that cannot be loaded or lacks an entry point, yields null instead of an exception.
 /// </summary>
 internal static class PdhGpuUtilizationReader
 {
@@ -44,7 +44,11 @@ internal static class PdhGpuUtilizationReader
     [DllImport("pdh.dll", EntryPoint = "PdhCloseQuery", ExactSpelling = true)]
     private static extern uint PdhCloseQuery(nint query);
 
-    public static PdhGpuUtilization? TryRead()
+    /// <summary>Samples the GPU engines' utilization percentage.</summary>
+    public static PdhGpuUtilization? TryRead() => TryRead("\\GPU Engine(*)\\Utilization Percentage");
+
+    /// <summary>Samples a GPU counter across its instances, summed per adapter LUID.</summary>
+    public static PdhGpuUtilization? TryRead(string counterPath)
     {
         nint query = nint.Zero;
         nint counter = nint.Zero;
@@ -58,7 +62,7 @@ internal static class PdhGpuUtilizationReader
 
             if (PdhAddEnglishCounterW(
                     query,
-                    "\\GPU Engine(*)\\Utilization Percentage",
+                    counterPath,
                     nint.Zero,
                     out counter) != 0)
             {
